@@ -1,0 +1,76 @@
+using System;
+using System.Text;
+using System.Net.Sockets;
+using System.Threading;
+using System.Diagnostics;
+
+namespace WindowsFormsApplication1
+{
+    public class TcpTimeClient
+    {
+        private const Int32 portNum = 6340;
+        private const String hostName = "localhost";
+
+        private TcpClient client;
+        private NetworkStream ns;
+
+
+        public void Open()
+        {
+                client = new TcpClient(hostName, portNum);
+                ns = client.GetStream();
+                // A 10 ms read timeout makes blocking reads fail quickly instead of waiting.
+                ns.ReadTimeout = 10;
+        }
+
+        /// <summary>
+        /// Sends the command as two bytes, most significant byte first. BitConverter gives host
+        /// order, little-endian on Windows, so the bytes are swapped. For example, 0x0102 is sent
+        /// as 01 02.
+        /// </summary>
+        public void Send(  short iCommand)
+        {
+            Byte[] strb = new Byte[2];
+            byte[] A = new byte[2];
+  
+            A = BitConverter.GetBytes(iCommand);
+            
+            strb[1] = A[0];
+            strb[0] = A[1];
+            ns.Write(strb, 0, 2);
+        }
+
+        public void Close()
+        {
+            ns.Close();
+            client.Close();            
+        }
+
+        /// <summary>
+        /// Drains and discards incoming data until the connection drops. Exceptions end the loop
+        /// and are only written to debug output.
+        /// </summary>
+        public void ClMain()
+        {
+            Thread.CurrentThread.Name = "Client";
+            try
+            {
+                Debug.WriteLine("Client Started");
+
+                int y;
+                Byte[] RecByte1 = new Byte[constants.UsbBufferSize];
+                while(client.Connected)
+                {
+                    while (ns.DataAvailable)
+                        y = ns.Read(RecByte1, 0, constants.UsbBufferSize);
+                    Thread.Yield();
+                }              
+            }
+            catch (Exception eegg)
+            {
+                Debug.WriteLine(eegg.ToString());
+            }
+
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace WindowsFormsApplication1
+{
+    class constants
+    {
+        /// <summary>
+        /// Size of the receive buffer the TCP client reads into on each call.
+        /// </summary>
+        public const int UsbBufferSize = 1536;
+    }
+}

@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 
 using SmartHostApp;
-using SmartHostApp.UsbShared;
+using static SmartHostApp.UsbShared;
 using System.Windows.Forms;
 
 namespace BrimeVan
@@ -615,7 +615,7 @@ namespace BrimeVan
 
 
 
-                    fileHeader2.GPSEnabled = (int)commandByte[position++];
+                    fileHeader2.GPSEnabled = (byte)commandByte[position++];
 
                     Array.Copy(commandByte, position,
                                fileHeader2.Comment, 0, fileHeader2.Comment.Length - 1);
@@ -737,17 +737,17 @@ namespace BrimeVan
                         fileHeader2.AutoConfig.AutoParams[i] = new GARDETRAAutoParams();
                         fileHeader2.AutoConfig.AutoParams[i].Time = new MiriVanRtc();
 
-                        fileHeader2.AutoConfig.AutoParams[i].Status = (int)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Status = (byte)commandByte[position++];
                         Array.Copy(commandByte, position, ac_Int16, 0, 2);
                         position += 2;
                         Array.Reverse(ac_Int16);
                         fileHeader2.AutoConfig.AutoParams[i].Time.year = BitConverter.ToInt16(ac_Int16, 0); ;
-                        fileHeader2.AutoConfig.AutoParams[i].Time.month = (int)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.mday = (int)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.wday = (int)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.hour = (int)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.min = (int)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.sec = (int)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.month = (byte)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.mday = (byte)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.wday = (byte)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.hour = (byte)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.min = (byte)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.sec = (byte)commandByte[position++];
 
 
                         Array.Copy(commandByte, position, ac_Int32, 0, 4);
@@ -755,7 +755,7 @@ namespace BrimeVan
                         Array.Reverse(ac_Int32);
                         fileHeader2.AutoConfig.AutoParams[i].DesiredFileSize = BitConverter.ToUInt32(ac_Int32, 0);
 
-                        fileHeader2.AutoConfig.AutoParams[i].nTimesToRepeat = (int)commandByte[position++]; ;
+                        fileHeader2.AutoConfig.AutoParams[i].nTimesToRepeat = (byte)commandByte[position++]; ;
 
                         Array.Copy(commandByte, position, ac_Int16, 0, 2);
                         position += 2;

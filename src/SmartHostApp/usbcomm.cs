@@ -6,7 +6,7 @@ using System.IO;
 using System.Text;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
-using UsbShared;
+using static SmartHostApp.UsbShared;
 
 namespace SmartHostApp
 {
@@ -902,7 +902,7 @@ namespace SmartHostApp
             // The reply is read into dataBuff, and its length sets wLength. The number of bytes
             // actually returned is not passed back.
             temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
-            short bReq = (short)MiriVanDeviceCommands.UsbVersion;	// 0x74
+            short bReq = (short)MiriVanDeviceCommands.UsbGetVersion;	// 0x74
             short wValue_LSB = 0;
             short wValue_MSB = 0;
             short wLength = (short)dataBuff.Length;
@@ -949,7 +949,7 @@ namespace SmartHostApp
                 return true;
             }
             temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
-            short bReq = (short)MiriVanDeviceCommands.UsbGetStatus;	// 0x73
+            short bReq = (short)MiriVanDeviceCommands.USB_GET_STATUS;	// 0x73
             short wValue_LSB = 0;
             short wValue_MSB = 0;
             // Reads a 48-byte status block. Its layout is: bytes 0-1 sampling Hz (LE), byte 2 ADC
@@ -1049,7 +1049,7 @@ namespace SmartHostApp
                 return true;
             }
             temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
-            short bReq = (short)MiriVanDeviceCommands.USB_REFLASH_DATA_STATUS;	// 0x93
+            short bReq = (short)MiriVanDeviceCommands.GetSdReflashStatus;	// 0x93
             short wValue_LSB = 0;
             short wValue_MSB = 0;
             // Asks for 200 bytes: byte 0 is the state, bytes 1-4 are the total received (LE), and
@@ -1119,7 +1119,7 @@ namespace SmartHostApp
 
             temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
 
-            short bReq = (short)MiriVanDeviceCommands.USB_REFLASH_SEND_CHUNK;
+            short bReq = (short)MiriVanDeviceCommands.NextChunkUserApp;
             short wValue_LSB = 0; //port is always zero apparently
             short wValue_MSB = 0;
             short wLength = (short)chunkSize;
@@ -1402,7 +1402,7 @@ namespace SmartHostApp
             int transferLength = wLength; 
             byte[] xferBuffer = new byte[wLength];
 
-            if(bReq == (byte)MiriVanDeviceCommands.USB_REFLASH_CHUNK)
+            if(bReq == (byte)MiriVanDeviceCommands.USB_WRITE_FLASH)
             {
                 if(dataBuff.Length != 0)        // silly check
                 {
@@ -1414,7 +1414,7 @@ namespace SmartHostApp
                     Array.Copy(dataBuff, 0, xferBuffer, 3, dataBuff.Length - 33);
                 }
             }
-            else if( bReq == (byte)MiriVanDeviceCommands.USB_RESET_DEVICE)
+            else if( bReq == (byte)MiriVanDeviceCommands.UsbWriteAutopilot)
             {
                 if (dataBuff.Length != 0)        // silly check
                 {
@@ -1440,7 +1440,7 @@ namespace SmartHostApp
                     Array.Copy(sdiaStr, 0, xferBuffer, 0, 3);
                 }
             }
-            else if (bReq == (byte)MiriVanDeviceCommands.USB_REFLASH_REQUEST_DATA)
+            else if (bReq == (byte)MiriVanDeviceCommands.UsbWriteManufFlash)
             {
                 if (dataBuff != null)
                 {
@@ -1722,7 +1722,7 @@ namespace SmartHostApp
         /////////////////////////////////////////////////////////
         public bool initListDir(string myPath)
         {
-            byte request = (byte)MiriVanDeviceCommands.USBInitGetListOfFiles; // 0x90 at this point
+            byte request = (byte)MiriVanDeviceCommands.UsbInitGetSdDir; // 0x90 at this point
             return usbCommandWithString(myPath, request);
         } // end of InitListDir()
 
@@ -1791,7 +1791,7 @@ namespace SmartHostApp
         //////////////////////////////////////////////////////
         public void rmSdFile(string myPath)
         {
-            byte myRequest = (byte)MiriVanDeviceCommands.USBRemoveFile;
+            byte myRequest = (byte)MiriVanDeviceCommands.UsbRmSdFile;
             // An empty path means "delete every entry in the root". Each name is retried up to 10
             // times, waiting 150 ms after the first two failures and 400 ms after the later ones.
             if (myPath == "")

@@ -17,7 +17,7 @@ using System.Diagnostics;
 using SmartHostApp;
 using LibUsbDotNet;
 
-using SmartHostApp.UsbShared;
+using static SmartHostApp.UsbShared;
 using BrimeVan;
 
 
@@ -1074,7 +1074,7 @@ namespace WindowsFormsApplication1
                                     byte[] reply2 = new byte[50];
 
 
-                                    reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraModelSerial);
+                                    reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraOpenOK);
                                     Array.Reverse(reply);
                                     Array.Copy(reply, 0, reply2, 0, 2);
 
@@ -1111,7 +1111,7 @@ namespace WindowsFormsApplication1
                                     reply2 = new byte[5 + now.ToLongDateString().Length + now.ToLongTimeString().Length];
 
                                     reply = new byte[2];
-                                    reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraTime);
+                                    reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraTimeSet);
                                     Array.Reverse(reply);
                                     Array.Copy(reply, 0, reply2, 0, 2);
 
@@ -1340,7 +1340,7 @@ namespace WindowsFormsApplication1
                                 temp = new byte[recNumber + 4];
                                 Array.Copy(data, 0, temp, 4, recNumber);
                                 reply = new byte[2];
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraUserRequestFile);
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraData2);
                                 Array.Reverse(reply);
                                 Array.Copy(reply, 0, temp, 0, 2);
 
@@ -1509,7 +1509,7 @@ namespace WindowsFormsApplication1
                             temp = new byte[4];
                             // After the header, an acknowledgement frame carries the header length
                             // in place of a payload length.
-                            reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraDataAckSnapShot); // 06 00
+                            reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraStartOK); // 06 00
                             Array.Reverse(reply);   
                             Array.Copy(reply, 0, temp, 0, 2);
 
@@ -1670,7 +1670,7 @@ namespace WindowsFormsApplication1
                             }
 
                             temp = new byte[4];
-                            reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraDataAckSnapShot);
+                            reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraStartOK);
 
                             Array.Reverse(reply);
                             Array.Copy(reply, 0, temp, 0, 2);
@@ -1764,11 +1764,11 @@ namespace WindowsFormsApplication1
                             // the acknowledgement code differs.
                             if (e.iCommand == GardetraTCPCommands.GardetraStream)
                             {
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraDataAckSnapShot); // => 06 00
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraStartOK); // => 06 00
                             }
                             else
                             {
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraDataStartCalib);
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraCalStartOK);
                             } 
                             
                             Array.Reverse(reply);
@@ -1856,7 +1856,7 @@ namespace WindowsFormsApplication1
                                 temp = new byte[4];
 
                             
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraDataAckSnapShot); // => 06 00
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraStartOK); // => 06 00
                             
                             
                                 Array.Reverse(reply);
@@ -2240,7 +2240,7 @@ namespace WindowsFormsApplication1
                             // under 65536 bytes.
                             temp = new byte[flashConfig.Length + flashConfig2.Length + 4];
 
-                            reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigReply);
+                            reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigRequestOK);
                             Array.Reverse(reply);
                             Array.Copy(reply, 0, temp, 0, 2);
 
@@ -2325,7 +2325,7 @@ namespace WindowsFormsApplication1
 
                                 temp = new byte[flashConfig.Length + flashConfig2.Length + 4];
 
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigReply);
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigRequestOK);
                                 Array.Reverse(reply);
                                 Array.Copy(reply, 0, temp, 0, 2);
 
@@ -2363,7 +2363,7 @@ namespace WindowsFormsApplication1
 
                                 temp = new byte[flashConfig.Length + 4];
 
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigReply);
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigRequestOK);
                                 Array.Reverse(reply);
                                 Array.Copy(reply, 0, temp, 0, 2);
 
@@ -2416,7 +2416,7 @@ namespace WindowsFormsApplication1
 
                                 temp = new byte[flashConfig.Length + flashConfig2.Length + 4];
 
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigSilentReply);
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GARDETRASilentConfigReqOK);
                                 Array.Reverse(reply);
                                 Array.Copy(reply, 0, temp, 0, 2);
 
@@ -2445,7 +2445,7 @@ namespace WindowsFormsApplication1
 
                                 temp = new byte[flashConfig.Length + 4];
 
-                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraConfigSilentReply);
+                                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GARDETRASilentConfigReqOK);
                                 Array.Reverse(reply);
                                 Array.Copy(reply, 0, temp, 0, 2);
 
@@ -2672,7 +2672,7 @@ namespace WindowsFormsApplication1
                 Debug.WriteLine("DirLength" + fList.Length);
                 temp = new byte[8 + fList.Length];
 
-                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraListFiles);
+                reply = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraGetDirOK);
                 Array.Reverse(reply);
                 Array.Copy(reply, 0, temp, 0, 2);
 
@@ -3092,7 +3092,7 @@ namespace WindowsFormsApplication1
                             byte[] reply = new byte[5 + now.ToLongDateString().Length + now.ToLongTimeString().Length];
                             byte[] temp = new byte[2];
 
-                            temp = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraTime);
+                            temp = BitConverter.GetBytes((System.UInt16)GardetraTCPReplies.GardetraTimeSet);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, reply, 0, 2);
 
@@ -3751,19 +3751,20 @@ namespace WindowsFormsApplication1
             /// <summary>
             /// Toggles between the short and long layouts by changing the window height; the long
             /// layout shows everything down to the Test button. The initial Load sets the text to
-            /// "More", which this check depends on.
+            /// "More", which this check depends on. The height is this form's own: Form.ActiveForm
+            /// is null while the window has no focus, as under a display with no window manager.
             /// </summary>
             private void btnMore_Click(object sender, EventArgs e)
             {
                 if (btnMore.Text == "More")
                 {
                     btnMore.Text = "Less";
-                    Form.ActiveForm.Height = btnTest.Location.Y + btnTest.Size.Height + 40;
+                    this.Height = btnTest.Location.Y + btnTest.Size.Height + 40;
                 }
                 else
                 {
                     btnMore.Text = "More";
-                    Form.ActiveForm.Height = label9.Location.Y + label9.Size.Height + 30;
+                    this.Height = label9.Location.Y + label9.Size.Height + 30;
                 }
             }
 

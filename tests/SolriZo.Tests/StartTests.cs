@@ -1,0 +1,34 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+using WindowsFormsApplication1;
+using Xunit;
+
+namespace SolriZo.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartLogsTheHostAndTheServerTakesTheProjectsOwnClient()
+        {
+            Form1 form = App.Form;
+            Assert.StartsWith("MiriVan SolriZo 1.0", (string)form.Invoke(new Func<string>(() => form.Text)));
+            Assert.Contains("Startup", App.Log);
+            Assert.Contains(Dns.GetHostName(), App.Log);
+            Assert.Equal(Dns.GetHostName(), App.Field<TextBox>("txtCompName").Text);
+            Assert.True(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "GARDETRA")));
+
+            TcpTimeClient client = new TcpTimeClient();
+            client.Open();
+            App.WaitForLog("TCP Connection accepted from");
+            Image green = App.Field<PictureBox>("ledGREEN").Image;
+            Assert.True(App.WaitFor(() => App.Field<PictureBox>("ledGUI").Image == green, 2000));
+
+            client.Close();
+            App.WaitForLog("TCP Connection Closed");
+            Assert.True(App.WaitFor(() => App.Field<PictureBox>("ledGUI").Image == App.Field<PictureBox>("ledRED").Image, 2000));
+        }
+    }
+}

@@ -1,6 +1,6 @@
 // Stand-in for the LibUsbDotNet package (namespace LibUsbDotNet), which no registry here serves:
-// only the members that UsbComm and Form1 call. The device on its far side is found by
-// OpenUsbDevice.
+// only the members that UsbComm and Form1 call. The device on its far side is the stand-in in
+// GLoggerDevice.cs.
 using System;
 using LibUsbDotNet.Main;
 
@@ -28,7 +28,14 @@ namespace LibUsbDotNet
     /// </summary>
     public class UsbDevice : IUsbDevice
     {
+        private readonly GLoggerDevice device;
         private bool isOpen = true;
+
+        private UsbDevice(GLoggerDevice device)
+        {
+            this.device = device;
+            Info = new UsbDeviceInfo { ManufacturerString = device.Manufacturer, ProductString = device.Product, SerialString = device.Serial };
+        }
 
         public UsbDeviceInfo Info { get; private set; }
 
@@ -40,11 +47,14 @@ namespace LibUsbDotNet
         /// </summary>
         public static UsbDevice OpenUsbDevice(UsbDeviceFinder finder)
         {
-            return null;
+            GLoggerDevice found = GLoggerDevice.Find(finder);
+            return found == null ? null : new UsbDevice(found);
         }
 
         public bool Close()
         {
+            if (isOpen)
+                device.Closed();
             isOpen = false;
             return true;
         }
@@ -71,12 +81,12 @@ namespace LibUsbDotNet
         public bool ControlTransfer(ref UsbSetupPacket setupPacket, byte[] buffer, int bufferLength, out int lengthTransferred)
         {
             lengthTransferred = 0;
-            return false;
+            return isOpen && device.Control(setupPacket, buffer, bufferLength, out lengthTransferred);
         }
 
         public UsbEndpointReader OpenEndpointReader(ReadEndpointID readEndpointID, int readBufferSize)
         {
-            return new UsbEndpointReader(readBufferSize);
+            return new UsbEndpointReader(device, readBufferSize);
         }
     }
 

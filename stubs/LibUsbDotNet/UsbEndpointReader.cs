@@ -11,11 +11,13 @@ namespace LibUsbDotNet
     /// </summary>
     public class UsbEndpointReader
     {
+        private readonly GLoggerDevice device;
         private Thread readThread;
         private volatile bool enabled;
 
-        internal UsbEndpointReader(int readBufferSize)
+        internal UsbEndpointReader(GLoggerDevice device, int readBufferSize)
         {
+            this.device = device;
             ReadBufferSize = readBufferSize;
         }
 
@@ -42,6 +44,7 @@ namespace LibUsbDotNet
         /// </summary>
         public bool Flush()
         {
+            device.FlushBulk();
             return true;
         }
 
@@ -50,7 +53,7 @@ namespace LibUsbDotNet
             while (enabled)
             {
                 byte[] buffer = new byte[ReadBufferSize];
-                int count = Read(buffer);
+                int count = device.ReadBulk(buffer, buffer.Length);
                 if (count > 0)
                 {
                     EventHandler<EndpointDataEventArgs> handler = DataReceived;
@@ -63,11 +66,6 @@ namespace LibUsbDotNet
                 }
             }
             readThread = null;
-        }
-
-        private int Read(byte[] buffer)
-        {
-            return 0;
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -18,6 +20,11 @@ namespace SolriZo.Tests
     {
         private static Form1 form;
 
+        /// <summary>
+        /// The log as the start left it, before any test cleared it.
+        /// </summary>
+        public static string StartupLog;
+
         public static Form1 Form
         {
             get
@@ -28,7 +35,7 @@ namespace SolriZo.Tests
                     Thread ui = new Thread(() =>
                     {
                         form = new Form1();
-                        form.Load += (s, e) => created.Set();
+                        form.Shown += (s, e) => created.Set();
                         Application.Run(form);
                     });
                     ui.SetApartmentState(ApartmentState.STA);
@@ -36,6 +43,7 @@ namespace SolriZo.Tests
                     ui.Start();
                     created.WaitOne(30000);
                     WaitFor(() => Log.Contains(System.Net.Dns.GetHostName()), 10000);
+                    StartupLog = Log;
                 }
                 return form;
             }
@@ -64,6 +72,35 @@ namespace SolriZo.Tests
         {
             MethodInfo method = typeof(Form1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
             Form.Invoke(new Action(() => method.Invoke(form, new object[] { form, EventArgs.Empty })));
+        }
+
+        /// <summary>
+        /// Answers the dialogs the next handler opens, one after the other, as a user would: a
+        /// message box with OK, a file dialog with this file name and Open.
+        /// </summary>
+        public static void Answer(params string[] fileNames)
+        {
+            new Thread(() =>
+            {
+                foreach (string fileName in fileNames)
+                {
+                    Form dialog = null;
+                    WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.Visible)) != null, 15000);
+                    dialog.Invoke(new Action(() =>
+                    {
+                        List<Control> controls = All(dialog).ToList();
+                        if (fileName != null)
+                            controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+                        controls.OfType<Button>().First(b => new[] { "OK", "Open" }.Contains(b.Text.Replace("&", ""))).PerformClick();
+                    }));
+                    WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(dialog), 5000);
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }
 
         public static bool WaitFor(Func<bool> condition, int milliseconds)

@@ -15,11 +15,12 @@ namespace SolriZo.Tests
         {
             Form1 form = App.Form;
             Assert.StartsWith("MiriVan SolriZo 1.0", (string)form.Invoke(new Func<string>(() => form.Text)));
-            Assert.Contains("Startup", App.Log);
-            Assert.Contains(Dns.GetHostName(), App.Log);
+            Assert.Contains("Startup", App.StartupLog);
+            Assert.Contains(Dns.GetHostName(), App.StartupLog);
             Assert.Equal(Dns.GetHostName(), App.Field<TextBox>("txtCompName").Text);
             Assert.True(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "GARDETRA")));
 
+            App.ClearLog();
             TcpTimeClient client = new TcpTimeClient();
             client.Open();
             App.WaitForLog("TCP Connection accepted from");

@@ -238,8 +238,10 @@ namespace LibUsbDotNet
                     status[10] = (byte)(recordPath != null ? 1 : 0);
                     status[11] = 0; // PIPE_RUNNING
                     return status;
-                case 0x74: // firmware version
-                    return Encoding.ASCII.GetBytes("1.3.0");
+                case 0x74: // firmware version, zero padded
+                    byte[] version = new byte[16];
+                    Encoding.ASCII.GetBytes("1.3.0").CopyTo(version, 0);
+                    return version;
                 case 0x75:
                     ClearLogs();
                     return new byte[0];
@@ -447,9 +449,9 @@ namespace LibUsbDotNet
         private string List(string folder)
         {
             StringBuilder text = new StringBuilder();
-            foreach (string dir in Directory.GetDirectories(folder))
+            foreach (string dir in Directory.GetDirectories(folder).OrderBy(d => d))
                 text.Append(Stamp(Directory.GetLastWriteTime(dir)) + "       <DIR>          " + Path.GetFileName(dir) + "\r\n");
-            FileInfo[] files = new DirectoryInfo(folder).GetFiles();
+            FileInfo[] files = new DirectoryInfo(folder).GetFiles().OrderBy(f => f.Name).ToArray();
             foreach (FileInfo file in files)
                 text.Append(Stamp(file.LastWriteTime) + file.Length.ToString().PadLeft(18) + " " + file.Name.ToLower() + "\r\n");
             long used = new DirectoryInfo(sd).GetFiles().Sum(f => f.Length);

@@ -315,7 +315,7 @@ namespace LibUsbDotNet
                     return Encoding.ASCII.GetBytes(listing.Length > 0 ? chunk + "..." : chunk);
                 case 0x92: // delete a file
                     string path = Path.Combine(sd, Encoding.ASCII.GetString(data).TrimEnd('\0'));
-                    if (!File.Exists(path) || path == recordPath)
+                    if (!File.Exists(path))
                         return null;
                     File.Delete(path);
                     Log(2, "File deleted: " + Path.GetFileName(path));

@@ -49,6 +49,21 @@ namespace SolriZo.Tests
         }
 
         [Fact]
+        public void TestDeviceWaitsForTheUserApplicationAfterTheBootloader()
+        {
+            Plug();
+            SmartHostApp.UsbComm usb = new SmartHostApp.UsbComm();
+            SmartHostApp.DeviceInfo info = new SmartHostApp.DeviceInfo();
+            Assert.True(usb.openSmartSensor(ref info));
+            Assert.True(usb.writeCommand(SmartHostApp.UsbShared.MiriVanDeviceCommands.USB_RESET_DEVICE, 0));
+            usb.closeSmartSensor();
+            App.Click("btnTest_Click");
+            Assert.Contains("GLOGGER detected", App.Log);
+            Assert.Contains("Looking for user application.", App.Log);
+            Assert.Contains("Test Complete - Test PASSED.", App.Log);
+        }
+
+        [Fact]
         public void TestDeviceWithoutDeviceFails()
         {
             Environment.SetEnvironmentVariable("GLOGGER_SD", null);
@@ -118,6 +133,22 @@ namespace SolriZo.Tests
             App.WaitForLog("User App Reprogrammed successfully!", 30000);
             App.WaitForLog("Reflash Complete", 30000);
             Assert.Contains("User application reflashed, " + (File.ReadAllText(hex).Length + 1) + " bytes", EventLog(sd));
+        }
+
+        [Fact]
+        public void ReflashRefusesAFileThatFailsTheCheck()
+        {
+            Plug();
+            string hex = Path.Combine(Path.GetTempPath(), "bad" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".hex");
+            File.WriteAllText(hex, ":10701000101112131415161718191A1B1C1D1E1FF8\n");
+            solriZo.crypto crypto = new solriZo.crypto();
+            string app = Path.ChangeExtension(hex, ".app");
+            crypto.EncryptFile(hex, app, crypto.GenerateKey(hex));
+
+            App.Answer(null, app);
+            App.Click("reflashButton_Click");
+            App.WaitForLog("Reflash File Error InvalidAddressSequence");
+            Assert.DoesNotContain("Reprogramming", App.Log);
         }
     }
 }

@@ -122,28 +122,22 @@ namespace SolriZo.Tests
         public void ReflashSendsTheDecryptedFirmwareAndRestoresTheDevice()
         {
             string sd = Plug();
-            string hex = Path.Combine(Path.GetTempPath(), "fw" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".hex");
-            File.WriteAllText(hex, ":020000020000FC\n:10700000000102030405060708090A0B0C0D0E0F08\n:00000001FF\n");
-            solriZo.crypto crypto = new solriZo.crypto();
-            string app = Path.ChangeExtension(hex, ".app");
-            crypto.EncryptFile(hex, app, crypto.GenerateKey(hex));
+            string[] lines = { ":020000020000FC", ":10700000000102030405060708090A0B0C0D0E0F08", ":00000001FF" };
+            string app = HexTests.Encrypted(lines);
 
             App.Answer(null, app);
             App.Click("reflashButton_Click");
             App.WaitForLog("User App Reprogrammed successfully!", 30000);
             App.WaitForLog("Reflash Complete", 30000);
-            Assert.Contains("User application reflashed, " + (File.ReadAllText(hex).Length + 1) + " bytes", EventLog(sd));
+            // Each line goes out with its '\n', and the chunk with its closing 0.
+            Assert.Contains("User application reflashed, " + (lines.Sum(l => l.Length + 1) + 1) + " bytes", EventLog(sd));
         }
 
         [Fact]
         public void ReflashRefusesAFileThatFailsTheCheck()
         {
             Plug();
-            string hex = Path.Combine(Path.GetTempPath(), "bad" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".hex");
-            File.WriteAllText(hex, ":10701000101112131415161718191A1B1C1D1E1FF8\n");
-            solriZo.crypto crypto = new solriZo.crypto();
-            string app = Path.ChangeExtension(hex, ".app");
-            crypto.EncryptFile(hex, app, crypto.GenerateKey(hex));
+            string app = HexTests.Encrypted(":10701000101112131415161718191A1B1C1D1E1FF8");
 
             App.Answer(null, app);
             App.Click("reflashButton_Click");

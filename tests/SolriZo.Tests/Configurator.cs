@@ -109,12 +109,12 @@ namespace SolriZo.Tests
         public Frame Next(Func<Frame, bool> match, int milliseconds)
         {
             Stopwatch watch = Stopwatch.StartNew();
+            byte[] buffer = new byte[65536];
             while (watch.ElapsedMilliseconds < milliseconds)
             {
                 Frame frame = Parse();
                 if (frame == null)
                 {
-                    byte[] buffer = new byte[65536];
                     if (stream.DataAvailable)
                         received.AddRange(buffer.Take(stream.Read(buffer, 0, buffer.Length)));
                     else

@@ -39,11 +39,24 @@ namespace SolriZo.Tests
             Assert.Equal(0xEC, record.checksum);
         }
 
-        private static string Write(params string[] lines)
+        internal static string Write(params string[] lines)
         {
             string path = Path.Combine(Path.GetTempPath(), "check" + System.Guid.NewGuid().ToString("N").Substring(0, 8) + ".hex");
             File.WriteAllLines(path, lines);
             return path;
+        }
+
+        /// <summary>
+        /// These lines in a .hex file, encrypted into the .app file of the same name, as Encrypt
+        /// writes it.
+        /// </summary>
+        internal static string Encrypted(params string[] lines)
+        {
+            string hex = Write(lines);
+            solriZo.crypto crypto = new solriZo.crypto();
+            string app = Path.ChangeExtension(hex, ".app");
+            crypto.EncryptFile(hex, app, crypto.GenerateKey(hex));
+            return app;
         }
 
         [Fact]
@@ -75,10 +88,7 @@ namespace SolriZo.Tests
         [Fact]
         public void CheckHexFileReadsAnEncryptedFileOnlyUnderTheNameItWasEncryptedUnder()
         {
-            string hex = Write(":10700000000102030405060708090A0B0C0D0E0F08", ":00000001FF");
-            solriZo.crypto crypto = new solriZo.crypto();
-            string app = Path.ChangeExtension(hex, ".app");
-            crypto.EncryptFile(hex, app, crypto.GenerateKey(hex));
+            string app = Encrypted(":10700000000102030405060708090A0B0C0D0E0F08", ":00000001FF");
             Assert.Equal(reflash.HexRecordStatus.OK, reflash.checkHexFile(app, true));
 
             string renamed = Path.Combine(Path.GetDirectoryName(app), "renamed" + Path.GetFileName(app));

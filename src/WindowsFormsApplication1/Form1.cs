@@ -2481,8 +2481,8 @@ namespace WindowsFormsApplication1
             /// Reads the configuration from flash block 129. For firmware 1.2/1.3 it then adds a
             /// 2-byte big-endian record count, the 4-byte schedule timestamp, and the 16-byte
             /// schedule records from blocks 135 index 0 to 3, the same layout as the autoArray from
-            /// getConfigInfoArray. It returns true even when the read fails, and configArray is
-            /// then left as passed in.
+            /// getConfigInfoArray. It returns false when the read of block 129 fails, and configArray
+            /// is then left as passed in.
             /// </summary>
             private bool readFlashConfig(ref byte[] configArray)
             {
@@ -2583,11 +2583,12 @@ namespace WindowsFormsApplication1
                     configArray = new byte[length];
 
                     Array.Copy(flashBuffer, configArray, configArray.Length);
+                    return true;
                 }
 
 
 
-                return true;
+                return false;
 
             }
 
@@ -3417,8 +3418,8 @@ namespace WindowsFormsApplication1
                     usbComm.getVersion(ref TcpServer.fileHeader2.FirmwareVersion);
                     DisplayVersion(ref TcpServer.fileHeader2.FirmwareVersion);
 
-                    // readFlashConfig returns true even when the read fails, so config may still
-                    // hold the manufacturing data read just above.
+                    // readFlashConfig returns false when the read fails, and the local config is
+                    // then left as it was.
                     if (readFlashConfig(ref config))
                     {
                         // Update the local tcp config from the device.

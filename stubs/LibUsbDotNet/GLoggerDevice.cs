@@ -314,8 +314,9 @@ namespace LibUsbDotNet
                     listing = listing.Substring(size);
                     return Encoding.ASCII.GetBytes(listing.Length > 0 ? chunk + "..." : chunk);
                 case 0x92: // delete a file
-                    string path = Path.Combine(sd, Encoding.ASCII.GetString(data).TrimEnd('\0'));
-                    if (!File.Exists(path))
+                    string deleteName = Encoding.ASCII.GetString(data).TrimEnd('\0');
+                    string path = Directory.GetFiles(sd).FirstOrDefault(f => string.Equals(Path.GetFileName(f), deleteName, StringComparison.OrdinalIgnoreCase));
+                    if (path == null)
                         return null;
                     File.Delete(path);
                     Log(2, "File deleted: " + Path.GetFileName(path));

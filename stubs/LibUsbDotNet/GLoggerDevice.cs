@@ -232,8 +232,7 @@ namespace LibUsbDotNet
                     BitConverter.GetBytes(samplingHz).CopyTo(status, 0);
                     status[2] = adcMask;
                     status[3] = 0; // HAPPY
-                    long used = new DirectoryInfo(sd).GetFiles().Sum(f => f.Length);
-                    BitConverter.GetBytes((uint)((CardBytes - used) / 1024)).CopyTo(status, 4);
+                    BitConverter.GetBytes((uint)(FreeBytes() / 1024)).CopyTo(status, 4);
                     BitConverter.GetBytes((short)3700).CopyTo(status, 8);
                     status[10] = (byte)(recordPath != null ? 1 : 0);
                     status[11] = 0; // PIPE_RUNNING
@@ -275,7 +274,7 @@ namespace LibUsbDotNet
                         return null;
                     string name = Encoding.ASCII.GetString(data, 4, 13).Split('\0')[0];
                     sniffPath = name == "latest.bin" ? recordPath ?? Directory.GetFiles(sd, "log*.bin").OrderBy(f => ParseNumber(f)).LastOrDefault()
-                                                     : Directory.GetFiles(sd).FirstOrDefault(f => string.Equals(Path.GetFileName(f), name, StringComparison.OrdinalIgnoreCase));
+                                                     : FindFile(name);
                     if (sniffPath != null)
                     {
                         byte[] header = new byte[HeaderSize];
@@ -314,8 +313,7 @@ namespace LibUsbDotNet
                     listing = listing.Substring(size);
                     return Encoding.ASCII.GetBytes(listing.Length > 0 ? chunk + "..." : chunk);
                 case 0x92: // delete a file
-                    string deleteName = Encoding.ASCII.GetString(data).TrimEnd('\0');
-                    string path = Directory.GetFiles(sd).FirstOrDefault(f => string.Equals(Path.GetFileName(f), deleteName, StringComparison.OrdinalIgnoreCase));
+                    string path = FindFile(Encoding.ASCII.GetString(data).TrimEnd('\0'));
                     if (path == null)
                         return null;
                     File.Delete(path);
@@ -455,9 +453,24 @@ namespace LibUsbDotNet
             FileInfo[] files = new DirectoryInfo(folder).GetFiles().OrderBy(f => f.Name).ToArray();
             foreach (FileInfo file in files)
                 text.Append(Stamp(file.LastWriteTime) + file.Length.ToString().PadLeft(18) + " " + file.Name.ToLower() + "\r\n");
-            long used = new DirectoryInfo(sd).GetFiles().Sum(f => f.Length);
-            text.Append(files.Length + " Files, " + (CardBytes - used) + " bytes free\r\n");
+            text.Append(files.Length + " Files, " + FreeBytes() + " bytes free\r\n");
             return text.ToString();
+        }
+
+        /// <summary>
+        /// The card's file with this name, found as its listing shows it (ignoring case), or null.
+        /// </summary>
+        private string FindFile(string name)
+        {
+            return Directory.GetFiles(sd).FirstOrDefault(f => string.Equals(Path.GetFileName(f), name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The card's size less the files in its top folder.
+        /// </summary>
+        private long FreeBytes()
+        {
+            return CardBytes - new DirectoryInfo(sd).GetFiles().Sum(f => f.Length);
         }
 
         /// <summary>

@@ -26,10 +26,8 @@ namespace SolriZo.Tests
         /// </summary>
         private static string EventLog(string sd)
         {
-            using (Configurator c = new Configurator(sd))
+            using (Configurator c = DeviceTests.Opened(sd))
             {
-                c.Send(GardetraTCPCommands.GardetraOpen);
-                c.Expect(GardetraTCPReplies.GardetraTimeSet);
                 c.Send(GardetraTCPCommands.GardetraEventLogRequest);
                 return c.Expect(GardetraTCPReplies.GardetraEventLog).Text;
             }

@@ -135,6 +135,8 @@ namespace SolriZo.Tests
         {
             int at = 2;
             Func<int, bool> has = n => received.Count >= at + n;
+            // A 2-byte length and that many bytes after it.
+            Func<bool> hasField = () => has(2) && has(2 + (received[at] << 8 | received[at + 1]));
             Func<int> word = () => { int w = received[at] << 8 | received[at + 1]; at += 2; return w; };
             Func<int, byte[]> take = n => { byte[] b = received.Skip(at).Take(n).ToArray(); at += n; return b; };
             if (!has(0))
@@ -154,7 +156,7 @@ namespace SolriZo.Tests
                 case GardetraTCPReplies.GardetraGetDirOK:
                     if (!has(6)) return null;
                     frame.KbFree = (uint)(word() << 16 | word());
-                    if (!has(received[at] << 8 | received[at + 1])) return null;
+                    if (!hasField()) return null;
                     frame.Data = take(word());
                     break;
                 case GardetraTCPReplies.GardetraStatusRequestOK:
@@ -170,7 +172,7 @@ namespace SolriZo.Tests
                     int pipes = word();
                     for (int i = 0; i < pipes; i++)
                     {
-                        if (!has(2) || !has(2 + (received[at] << 8 | received[at + 1]))) return null;
+                        if (!hasField()) return null;
                         frame.Pipes.Add(Encoding.ASCII.GetString(take(word())));
                     }
                     break;
@@ -186,7 +188,7 @@ namespace SolriZo.Tests
                 case GardetraTCPReplies.GardetraEventLog:
                 case GardetraTCPReplies.GardetraMessage:
                 case GardetraTCPReplies.GardetraBusy:
-                    if (!has(2) || !has(2 + (received[at] << 8 | received[at + 1]))) return null;
+                    if (!hasField()) return null;
                     frame.Data = take(word());
                     break;
             }

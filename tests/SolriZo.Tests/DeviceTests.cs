@@ -26,9 +26,12 @@ namespace SolriZo.Tests
             return data;
         }
 
-        internal static Configurator Opened()
+        /// <summary>
+        /// A configurator that has opened the device on a new SD card folder, or on this one.
+        /// </summary>
+        internal static Configurator Opened(string sd = null)
         {
-            Configurator c = new Configurator();
+            Configurator c = new Configurator(sd ?? Configurator.NewCard());
             c.Send(GardetraTCPCommands.GardetraOpen);
             c.Expect(GardetraTCPReplies.GardetraTimeSet);
             return c;

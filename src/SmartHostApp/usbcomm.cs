@@ -186,10 +186,11 @@ namespace SmartHostApp
                 deviceInfo.serial = mUsbDevice.Info.SerialString;
 
                 // An empty manufacturer string is treated as a failed descriptor read, and the
-                // open is abandoned before any configuration is set.
+                // open is abandoned and the handle closed before any configuration is set.
                 if (deviceInfo.vender == "")
                 {
                     deviceInfo.status = "Error: Couldn't read device info.";
+                    closeSmartSensor();
                     return false;
                 }
                 // If this is a "whole" usb device (libusb-win32, linux libusb)
@@ -221,6 +222,7 @@ namespace SmartHostApp
                     // Device not supporting setting a 
                     // configuration.
                     deviceInfo.status = "Error: Device doesn't support setting config and interface.";
+                    closeSmartSensor();
                     return false;
                 }
             }
@@ -266,7 +268,7 @@ namespace SmartHostApp
             uint firmMinor = Convert.ToUInt32(firmInterfaceVer.Substring(firmInterfaceVer.IndexOf(".") + 1));
 
             // Versions up to and including 1.2 are reset, later ones are told to jump to the bootloader
-            if (firmMajor <= 1 && firmMinor <= 2)
+            if (firmMajor < 1 || (firmMajor == 1 && firmMinor <= 2))
             {
                 writeCommand(MiriVanDeviceCommands.USB_RESET_DEVICE, 0x0000);
             }
@@ -406,8 +408,9 @@ namespace SmartHostApp
                     // including GC priority
                     UsbEndpointReader usbEndpointReader = mUsbDevice.OpenEndpointReader(ReadEndpointID.Ep02, bufferSize);
                     usbEndpointReader.ReadBufferSize = bufferSize;
-                    // Low-latency GC mode is set once and never restored here, so it stays in
-                    // effect for the process after streaming ends.
+                    // Low-latency GC mode holds while the pipe is read; the earlier mode is
+                    // restored once the reader is detached.
+                    System.Runtime.GCLatencyMode latencyMode = System.Runtime.GCSettings.LatencyMode;
                     System.Runtime.GCSettings.LatencyMode = System.Runtime.GCLatencyMode.LowLatency;
                     System.Diagnostics.Debug.Print(DateTime.Now.ToString() + DateTime.Now.Millisecond.ToString() + " eventReadEndpoint");
 
@@ -472,6 +475,7 @@ namespace SmartHostApp
                     // and a 1 s pause. This lets any late chunks still reach the queue.
                     usbEndpointReader.DataReceivedEnabled = false;
                     usbEndpointReader.DataReceived -= new EventHandler<EndpointDataEventArgs>(EndPointData_Rx);
+                    System.Runtime.GCSettings.LatencyMode = latencyMode;
 
                     break;
 
@@ -1157,6 +1161,19 @@ namespace SmartHostApp
         public bool getRtc(ref MiriVanRtc deviceTime)
         {
             Boolean results = false;
+            // In simulation the device clock is the computer's.
+            if (_Simulate != SimulationMode.SimOFF)
+            {
+                DateTime now = DateTime.Now;
+                deviceTime.year = (Int16)now.Year;
+                deviceTime.month = (byte)now.Month;
+                deviceTime.mday = (byte)now.Day;
+                deviceTime.wday = (byte)now.DayOfWeek;
+                deviceTime.hour = (byte)now.Hour;
+                deviceTime.min = (byte)now.Minute;
+                deviceTime.sec = (byte)now.Second;
+                return true;
+            }
             UsbCtrlFlags temp;
 
             temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
@@ -1331,6 +1348,9 @@ namespace SmartHostApp
             short setupValue, ref byte[] dBuff)
         {
             Boolean results = false;
+            // Simulation has no flash to read, so dBuff is left as it was.
+            if (_Simulate != SimulationMode.SimOFF)
+                return false;
             UsbCtrlFlags temp;
             temp = UsbCtrlFlags.RequestType_Vendor | 
                     UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
@@ -1411,7 +1431,7 @@ namespace SmartHostApp
                     sdiaStr = Encoding.ASCII.GetBytes("GARDETRA");  // "GARDETRA" goes in the first three bytes of xferBuffer
                     Array.Copy(sdiaStr, 0, xferBuffer, 0, 3);
                     // Copy dataBuff (the data to send to bootloader) into xferBuff (the USB data going to the device
-                    Array.Copy(dataBuff, 0, xferBuffer, 3, dataBuff.Length - 33);
+                    Array.Copy(dataBuff, 0, xferBuffer, 3, dataBuff.Length - 3);
                 }
             }
             else if( bReq == (byte)MiriVanDeviceCommands.UsbWriteAutopilot)
@@ -1683,9 +1703,8 @@ namespace SmartHostApp
                         // A final line containing "Files," is a summary rather than an entry and
                         // is skipped. Each remaining line yields its last space-separated token
                         // with any '\r' removed; for example "  1234 DATA.BIN\r" gives "DATA.BIN".
-                        // A chunk made only of separators leaves tempArray empty, and indexing it
-                        // would throw.
-                        if (tempArray[foo - 1].Contains("Files,"))
+                        // A chunk made only of separators leaves tempArray empty and adds nothing.
+                        if (foo > 0 && tempArray[foo - 1].Contains("Files,"))
                             foo--;
                         for (int i = 0; i < foo; i++)
                         {

@@ -46,6 +46,12 @@ namespace SolriZo.Tests
             App.Form.Invoke(new Action(() => App.Field<CheckBox>("chkSimulator").Checked = true));
             try
             {
+                // Simulation has no flash to save, so Reflash goes on to check the file.
+                App.ClearLog();
+                App.Answer(null, HexTests.Encrypted(":10701000101112131415161718191A1B1C1D1E1FF8"));
+                App.Click("reflashButton_Click");
+                App.WaitForLog("Reflash File Error InvalidAddressSequence");
+
                 using (Configurator c = new Configurator(null))
                 {
                     c.Send(GardetraTCPCommands.GardetraOpen);

@@ -86,7 +86,7 @@ namespace WindowsFormsApplication1
             {
                 this.ledGUI.Image = this.ledRED.Image;
             }
-            this.ledDevice.Refresh();
+            this.ledGUI.Refresh();
         }   
 
         /// <summary>
@@ -1220,6 +1220,7 @@ namespace WindowsFormsApplication1
                             Array.Copy(myarray, 0, temp, 4, n);
                             TcpServer.SendToUser(temp);
                         }
+                        fs.Close();
 
                         // If the last read sent data, a frame with length 0 follows to mark the
                         // end. A zero needs no byte reversal.
@@ -2852,7 +2853,9 @@ namespace WindowsFormsApplication1
             private void USBCommBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
             {
                 UsbComm.ReadType rt = (UsbComm.ReadType)e.Argument;
-                Thread.CurrentThread.Name = "backgroundWorker1_DoWork";
+                // A pool thread keeps its name, and a name can be set only once.
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = "backgroundWorker1_DoWork";
 
 
                 usbComm.eventReadEndpoint(rt);   // starting file reading now (thread still active)
@@ -2870,7 +2873,8 @@ namespace WindowsFormsApplication1
             /// </summary>
             private void ReflashBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
             {
-                Thread.CurrentThread.Name = "Reflash";
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = "Reflash";
                 solriZo.crypto crypt;
                 string key;
                 string sLine;
@@ -2956,6 +2960,7 @@ namespace WindowsFormsApplication1
                                 deviceInfo.status = "Error: flash chunk rejected by device";
                                 SendMessage(deviceInfo.status);
                                 TcpServer.SendToUser(BrimeVan.GardetraTCPReplies.GardetraFlashFail);
+                                sr.Close();
                                 return;
                             }
 
@@ -2979,6 +2984,7 @@ namespace WindowsFormsApplication1
                         deviceInfo.status = "Error: flash chunk rejected by device";
                         SendMessage(deviceInfo.status);
                         TcpServer.SendToUser(BrimeVan.GardetraTCPReplies.GardetraFlashFail);
+                        sr.Close();
                         return;
                     }
 
@@ -4603,6 +4609,7 @@ namespace WindowsFormsApplication1
             "3330",
             "3340"});
                 this.cboModels.Location = new System.Drawing.Point(86, 359);
+                this.cboModels.MaxLength = 16;
                 this.cboModels.Name = "cboModels";
                 this.cboModels.Size = new System.Drawing.Size(85, 21);
                 this.cboModels.TabIndex = 40;

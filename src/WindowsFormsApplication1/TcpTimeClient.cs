@@ -63,6 +63,9 @@ namespace WindowsFormsApplication1
                 {
                     while (ns.DataAvailable)
                         y = ns.Read(RecByte1, 0, constants.UsbBufferSize);
+                    // Readable with nothing to read means the server closed the connection.
+                    if (client.Client.Poll(0, SelectMode.SelectRead) && !ns.DataAvailable)
+                        break;
                     Thread.Yield();
                 }              
             }

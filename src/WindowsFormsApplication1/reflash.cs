@@ -101,6 +101,11 @@ namespace WindowsFormsApplication1
                     case HexRecordType.EXTENDED_SEGMENT_ADDR_REC:
                         // Segment base is the two data bytes times 16. For example, data 0x10,0x00
                         // gives 0x1000*16 = 0x10000, which is added to later record addresses.
+                        if (hexline.length < 2)
+                        {
+                            file.Close();
+                            return HexRecordStatus.InvalidLength;
+                        }
                         extAddr = (hexline.data[0]*256+ hexline.data[1]) * 16;
                         break;
                 }

@@ -2,7 +2,9 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Net;
+using System.Threading;
 using System.Windows.Forms;
+using BrimeVan;
 using WindowsFormsApplication1;
 using Xunit;
 
@@ -30,6 +32,17 @@ namespace SolriZo.Tests
             client.Close();
             App.WaitForLog("TCP Connection Closed");
             Assert.True(App.WaitFor(() => App.Field<PictureBox>("ledGUI").Image == App.Field<PictureBox>("ledRED").Image, 2000));
+
+            // ClMain ends once the server drops the client.
+            App.ClearLog();
+            client = new TcpTimeClient();
+            client.Open();
+            Thread reader = new Thread(client.ClMain) { IsBackground = true };
+            reader.Start();
+            App.WaitForLog("TCP Connection accepted from");
+            client.Send((short)GardetraTCPCommands.GardetraClose);
+            Assert.True(reader.Join(5000));
+            client.Close();
         }
     }
 }

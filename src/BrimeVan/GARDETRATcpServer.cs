@@ -1392,6 +1392,7 @@ namespace BrimeVan
                                         OnRaiseCommandEvent(new TCPCommandEventArgs(GardetraTCPCommands.GardetraStop, _Samplerate));
                                         OnRaiseCommandEvent(new TCPCommandEventArgs(GardetraTCPCommands.GardetraClose, _Samplerate));
                                         Debug.WriteLine(e.ToString());
+                                        break;  // the stream is closed
                                     }
 
                                 }  // there's something to read

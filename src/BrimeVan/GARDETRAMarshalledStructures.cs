@@ -35,7 +35,7 @@ namespace BrimeVan
         /// bool marshals as a four-byte Win32 BOOL by default, not one byte.
         /// </summary>
         public bool Initialized = false;
-        public Int16 Format = (Int16)2;
+        public Int16 Format = 2;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
         public byte[] WhichADCsEnabled = new byte[3];
         public Int16 sampleRate;
@@ -146,7 +146,7 @@ namespace BrimeVan
     public class GARDETRAFileHeader
     {
         public bool Initialized = false;
-        public Int16 Format = (Int16)1;
+        public Int16 Format = 1;
         public byte[] Name;
         public byte[] ModelNumber;
         public byte[] SerialNumber;
@@ -156,7 +156,7 @@ namespace BrimeVan
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
     public class GARDETRAChannelInfo
     {
-        public Int16 Format = (Int16)1;
+        public Int16 Format = 1;
         public byte[] Name;
         public byte[] ModelNumber;
         public byte[] SerialNumber;

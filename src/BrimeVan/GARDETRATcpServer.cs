@@ -268,13 +268,12 @@ namespace BrimeVan
         }
 
         /// <summary>
-        /// Method to parse and collect acklowledged data
+        /// Method to parse and collect the acquisition parameters
         /// </summary>
         /// <param name="commandByte">incoming data array</param>
-        public void setAckParams(byte[] commandByte)
+        public void setAcqParams(byte[] commandByte)
         {
             byte[] ac_Int16 = new byte[2];
-            byte[] ac_Double = new byte[8];
             byte[] ac_Int32 = new byte[4];
             int position = 0;
 
@@ -615,7 +614,7 @@ namespace BrimeVan
 
 
 
-                    fileHeader2.GPSEnabled = (byte)commandByte[position++];
+                    fileHeader2.GPSEnabled = commandByte[position++];
 
                     Array.Copy(commandByte, position,
                                fileHeader2.Comment, 0, fileHeader2.Comment.Length - 1);
@@ -737,17 +736,17 @@ namespace BrimeVan
                         fileHeader2.AutoConfig.AutoParams[i] = new GARDETRAAutoParams();
                         fileHeader2.AutoConfig.AutoParams[i].Time = new MiriVanRtc();
 
-                        fileHeader2.AutoConfig.AutoParams[i].Status = (byte)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Status = commandByte[position++];
                         Array.Copy(commandByte, position, ac_Int16, 0, 2);
                         position += 2;
                         Array.Reverse(ac_Int16);
-                        fileHeader2.AutoConfig.AutoParams[i].Time.year = BitConverter.ToInt16(ac_Int16, 0); ;
-                        fileHeader2.AutoConfig.AutoParams[i].Time.month = (byte)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.mday = (byte)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.wday = (byte)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.hour = (byte)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.min = (byte)commandByte[position++];
-                        fileHeader2.AutoConfig.AutoParams[i].Time.sec = (byte)commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.year = BitConverter.ToInt16(ac_Int16, 0);
+                        fileHeader2.AutoConfig.AutoParams[i].Time.month = commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.mday = commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.wday = commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.hour = commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.min = commandByte[position++];
+                        fileHeader2.AutoConfig.AutoParams[i].Time.sec = commandByte[position++];
 
 
                         Array.Copy(commandByte, position, ac_Int32, 0, 4);
@@ -755,7 +754,7 @@ namespace BrimeVan
                         Array.Reverse(ac_Int32);
                         fileHeader2.AutoConfig.AutoParams[i].DesiredFileSize = BitConverter.ToUInt32(ac_Int32, 0);
 
-                        fileHeader2.AutoConfig.AutoParams[i].nTimesToRepeat = (byte)commandByte[position++]; ;
+                        fileHeader2.AutoConfig.AutoParams[i].nTimesToRepeat = commandByte[position++];
 
                         Array.Copy(commandByte, position, ac_Int16, 0, 2);
                         position += 2;
@@ -785,9 +784,6 @@ namespace BrimeVan
         /// </summary>
         public void setFakeConfigInfoArray()
         {
-            byte[] ac_Int16 = new byte[2];
-            byte[] ac_Double = new byte[8];
-            byte[] ac_Int32 = new byte[4];
 
             short FirmwareVersion = 0;
 
@@ -821,7 +817,7 @@ namespace BrimeVan
 
                     AcqParams.sampleRate = fileHeader2.sampleRate;
                     AcqParams.WhichADCsEnabled = fileHeader2.WhichADCsEnabled;
-                    AcqParams.desiredFileSize = fileHeader2.desiredFileSize; ;
+                    AcqParams.desiredFileSize = fileHeader2.desiredFileSize;
                     AcqParams.eventThresholdX = 0;
                     AcqParams.eventThresholdY = 0;
                     AcqParams.eventThresholdZ = 0;
@@ -1000,18 +996,17 @@ namespace BrimeVan
         public GardetraTCPCommands GetCommand(ref GardetraTCPCommands currentCmd, ref int nextlength)
         {
             byte[] data;
-            byte[] ack_Int16 = new byte[2];
-            byte[] ack_Double = new byte[8];
-            byte[] ack_Int32 = new byte[4];
+            byte[] ac_Int16 = new byte[2];
+            byte[] ac_Int32 = new byte[4];
 
                 // no partial command is on the stack and there is a command waiting
                 if (queCommandFromuser.Count > 0)
                 {
                     if (currentCmd == GardetraTCPCommands.GardetraNone)
                     {
-                        queCommandFromuser.TryDequeue(out ack_Int16);
-                        Array.Reverse(ack_Int16);
-                        currentCmd = (GardetraTCPCommands)BitConverter.ToInt16(ack_Int16, 0);
+                        queCommandFromuser.TryDequeue(out ac_Int16);
+                        Array.Reverse(ac_Int16);
+                        currentCmd = (GardetraTCPCommands)BitConverter.ToInt16(ac_Int16, 0);
                         if (currentCmd != GardetraTCPCommands.GardetraKeepAlive)
                         {
                             Debug.WriteLine("CMD " + currentCmd);
@@ -1052,12 +1047,12 @@ namespace BrimeVan
                         else if (iCommandCount == 1)
                         {
                             iCommandCount++;
-                            queCommandFromuser.TryPeek(out ack_Int16);
-                            Array.Reverse(ack_Int16);
-                            nextlength = BitConverter.ToInt16(ack_Int16, 0);
+                            queCommandFromuser.TryPeek(out ac_Int16);
+                            Array.Reverse(ac_Int16);
+                            nextlength = BitConverter.ToInt16(ac_Int16, 0);
                             return GardetraTCPCommands.GardetraNone;
                         }
-                        queCommandFromuser.TryDequeue(out ack_Int16);
+                        queCommandFromuser.TryDequeue(out ac_Int16);
                         queCommandFromuser.TryDequeue(out data);
 
                         iCommandCount = 0;
@@ -1074,12 +1069,12 @@ namespace BrimeVan
                         else if (iCommandCount == 1)
                         {
                             iCommandCount++;
-                            queCommandFromuser.TryPeek(out ack_Int16);
-                            Array.Reverse(ack_Int16);
-                            nextlength = BitConverter.ToInt16(ack_Int16, 0);
+                            queCommandFromuser.TryPeek(out ac_Int16);
+                            Array.Reverse(ac_Int16);
+                            nextlength = BitConverter.ToInt16(ac_Int16, 0);
                             return GardetraTCPCommands.GardetraNone;
                         }
-                        queCommandFromuser.TryDequeue(out ack_Int16);
+                        queCommandFromuser.TryDequeue(out ac_Int16);
                         queCommandFromuser.TryDequeue(out data);
 
                         iCommandCount = 0;
@@ -1098,26 +1093,25 @@ namespace BrimeVan
                         else if (iCommandCount == 1)
                         {
                             iCommandCount++;
-                            queCommandFromuser.TryPeek(out ack_Int16);
-                            Array.Reverse(ack_Int16);
-                            nextlength = BitConverter.ToInt16(ack_Int16, 0);
+                            queCommandFromuser.TryPeek(out ac_Int16);
+                            Array.Reverse(ac_Int16);
+                            nextlength = BitConverter.ToInt16(ac_Int16, 0);
                             return GardetraTCPCommands.GardetraNone;
                         }
 
-                        byte[] dateTimeToDisplay = new byte[4];
 
 
-                        queCommandFromuser.TryDequeue(out ack_Int16);
+                        queCommandFromuser.TryDequeue(out ac_Int16);
                         queCommandFromuser.TryDequeue(out data);
 
                         iCommandCount = 0;
                         Array.Copy(data, 0, SnapShot.FileName, 0, data.Length - 8);			// FileName
-                        Array.Copy(data, data.Length - 8, dateTimeToDisplay, 0, 4);		    // start;
-                        Array.Reverse(dateTimeToDisplay);
-                        SnapShot.Start = BitConverter.ToUInt32(dateTimeToDisplay, 0);						// start;	
-                        Array.Copy(data, data.Length - 4, dateTimeToDisplay, 0, 4);		    // length;
-                        Array.Reverse(dateTimeToDisplay);
-                        SnapShot.Length = BitConverter.ToUInt32(dateTimeToDisplay, 0);
+                        Array.Copy(data, data.Length - 8, ac_Int32, 0, 4);		    // start;
+                        Array.Reverse(ac_Int32);
+                        SnapShot.Start = BitConverter.ToUInt32(ac_Int32, 0);						// start;	
+                        Array.Copy(data, data.Length - 4, ac_Int32, 0, 4);		    // length;
+                        Array.Reverse(ac_Int32);
+                        SnapShot.Length = BitConverter.ToUInt32(ac_Int32, 0);
 
                         return currentCmd;
 
@@ -1135,13 +1129,13 @@ namespace BrimeVan
                         else if (iCommandCount == 1)
                         {
                             iCommandCount++;
-                            queCommandFromuser.TryPeek(out ack_Int16);
-                            Array.Reverse(ack_Int16);
-                            nextlength = BitConverter.ToInt16(ack_Int16, 0);
+                            queCommandFromuser.TryPeek(out ac_Int16);
+                            Array.Reverse(ac_Int16);
+                            nextlength = BitConverter.ToInt16(ac_Int16, 0);
                             return GardetraTCPCommands.GardetraNone;
                         }
 
-                        queCommandFromuser.TryDequeue(out ack_Int16);
+                        queCommandFromuser.TryDequeue(out ac_Int16);
                         queCommandFromuser.TryDequeue(out data);
 
                         iCommandCount = 0;
@@ -1159,13 +1153,13 @@ namespace BrimeVan
                         else if (iCommandCount == 1)
                         {
                             iCommandCount++;
-                            queCommandFromuser.TryPeek(out ack_Int16);
-                            Array.Reverse(ack_Int16);
-                            nextlength = BitConverter.ToInt16(ack_Int16, 0);
+                            queCommandFromuser.TryPeek(out ac_Int16);
+                            Array.Reverse(ac_Int16);
+                            nextlength = BitConverter.ToInt16(ac_Int16, 0);
                             return GardetraTCPCommands.GardetraNone;
                         }
 
-                        queCommandFromuser.TryDequeue(out ack_Int16);
+                        queCommandFromuser.TryDequeue(out ac_Int16);
                         queCommandFromuser.TryDequeue(out data);
 
                         iCommandCount = 0;
@@ -1180,11 +1174,11 @@ namespace BrimeVan
                         }
                         iCommandCount = 0;
                         queCommandFromuser.TryDequeue(out data);
-                        Array.Copy(data, 0, ack_Int16, 0, 2);
-                        Array.Reverse(ack_Int16);
-                        _dataLength = BitConverter.ToUInt16(ack_Int16, 0);
-                        Array.Copy(data, 2, ack_Int32, 0, 4);
-                        Array.Reverse(ack_Int32);
+                        Array.Copy(data, 0, ac_Int16, 0, 2);
+                        Array.Reverse(ac_Int16);
+                        _dataLength = BitConverter.ToUInt16(ac_Int16, 0);
+                        Array.Copy(data, 2, ac_Int32, 0, 4);
+                        Array.Reverse(ac_Int32);
 
                         return currentCmd;
                     case GardetraTCPCommands.GardetraStream:
@@ -1200,15 +1194,15 @@ namespace BrimeVan
                         else if (iCommandCount == 1)
                         {
                             iCommandCount++;
-                            queCommandFromuser.TryPeek(out ack_Int16);
-                            Array.Reverse(ack_Int16);
-                            nextlength = BitConverter.ToInt16(ack_Int16, 0);
+                            queCommandFromuser.TryPeek(out ac_Int16);
+                            Array.Reverse(ac_Int16);
+                            nextlength = BitConverter.ToInt16(ac_Int16, 0);
                             return GardetraTCPCommands.GardetraNone;
                         }
-                        queCommandFromuser.TryDequeue(out ack_Int16);
+                        queCommandFromuser.TryDequeue(out ac_Int16);
                         queCommandFromuser.TryDequeue(out data);
 
-                        setAckParams(data);
+                        setAcqParams(data);
 
                         iCommandCount = 0;
                         return currentCmd;
@@ -1253,7 +1247,7 @@ namespace BrimeVan
         /// </summary>
         public void Main()
         {
-            DateTime dt = new DateTime();
+            DateTime lastTraffic = new DateTime();
             _done = false;
             Thread.CurrentThread.Name = "Listener";
 
@@ -1323,21 +1317,21 @@ namespace BrimeVan
 
                         _connected = true;
 
-                        dt = System.DateTime.Now;
+                        lastTraffic = System.DateTime.Now;
 
                         while ((_disconnect == false) && client.Connected)
                         {
                             try
                             {
                                 GC.Collect();
-                                if ((int)streaming != 0 && (DateTime.Now - timeStream).TotalMilliseconds > 200)
+                                if (streaming != StreamState.Off && (DateTime.Now - timeStream).TotalMilliseconds > 200)
                                 {
                                     OnRaiseCommandEvent(new TCPCommandEventArgs(GardetraTCPCommands.GardetraStreamData, _Samplerate));
                                     timeStream = System.DateTime.Now;
                                 }
                                 if (queReplyToUser.Count > 0)
                                 {
-                                    dt = System.DateTime.Now;
+                                    lastTraffic = System.DateTime.Now;
                                     if (queReplyToUser.TryDequeue(out queData))
                                     {
                                         stream.Write(queData, 0, queData.Length);
@@ -1347,7 +1341,7 @@ namespace BrimeVan
                                 }
                                 while (stream.DataAvailable)  // what the server received
                                 {
-                                    dt = System.DateTime.Now;
+                                    lastTraffic = System.DateTime.Now;
                                     data = new byte[nextlength];
                                     try
                                     {
@@ -1397,9 +1391,9 @@ namespace BrimeVan
 
                                 }  // there's something to read
                                    // send a "heartbeat to the client for keep alive"
-                                if ((DateTime.Now - dt).TotalMilliseconds > 2000)
+                                if ((DateTime.Now - lastTraffic).TotalMilliseconds > 2000)
                                 {
-                                    dt = System.DateTime.Now;
+                                    lastTraffic = System.DateTime.Now;
                                     checkData = BitConverter.GetBytes((ushort)0);
 
                                     stream.Write(checkData, 0, 2);
@@ -1415,9 +1409,9 @@ namespace BrimeVan
                                 OnRaiseCommandEvent(new TCPCommandEventArgs(GardetraTCPCommands.GardetraStop, _Samplerate));
                                 OnRaiseCommandEvent(new TCPCommandEventArgs(GardetraTCPCommands.GardetraClose, _Samplerate));
                             }
-                            catch (Exception exxx)
+                            catch (Exception ex)
                             {
-                                Debug.WriteLine("First " + exxx.ToString());
+                                Debug.WriteLine("First " + ex.ToString());
                                 stream.Close();
                                 client.Close();
                                 _connected = false;
@@ -1446,9 +1440,9 @@ namespace BrimeVan
                 server.Stop();
                 _connected = false;
             }
-            catch (Exception exxx)
+            catch (Exception ex)
             {
-                Debug.WriteLine("Second " + exxx.ToString());
+                Debug.WriteLine("Second " + ex.ToString());
                 server.Stop();
                 _connected = false;
             }

@@ -12,8 +12,8 @@ namespace SmartHostApp
 {
     public class UsbComm
     {
-        private const Int32 GARDETRAVenderId = (Int32)0x287E;
-        private const Int32 GARDETRAProductId = (Int32)0x3330;
+        private const Int32 GARDETRAVenderId = 0x287E;
+        private const Int32 GARDETRAProductId = 0x3330;
         private const int bulkInterface = 0;  //we only have one bulk interface index
 
         UsbDevice mUsbDevice;
@@ -316,7 +316,7 @@ namespace SmartHostApp
                 // s. This is retried back to back with no sleep in between.
                 while ((DateTime.Now - timestamp).TotalMilliseconds < 2000)
                 {
-                    if (writeCommand(MiriVanDeviceCommands.UsbInitGetSdDir, (short)0x0000))
+                    if (writeCommand(MiriVanDeviceCommands.UsbInitGetSdDir, 0x0000))
                     {
                         results = true;
                         break;
@@ -435,7 +435,7 @@ namespace SmartHostApp
                         if (datamode == DataMode.Aquisition)
                         {
                             //stop pipe here
-                            isStopped = writeCommand(MiriVanDeviceCommands.USB_STOP_PIPE, (short)0x0000);
+                            isStopped = writeCommand(MiriVanDeviceCommands.USB_STOP_PIPE, 0x0000);
                             System.Threading.Thread.Sleep(1000);
                             _SolriZo.SendToUser(BrimeVan.GardetraTCPReplies.GardetraStartFail);
 
@@ -445,11 +445,11 @@ namespace SmartHostApp
                             //stop sniffer here
                             if (readType == ReadType.Sniffer)
                             {
-                                isStopped = writeCommand(MiriVanDeviceCommands.USB_STOP_DATA_SNIFFER, (short)0x0000);
+                                isStopped = writeCommand(MiriVanDeviceCommands.USB_STOP_DATA_SNIFFER, 0x0000);
                             }
                             else
                             {
-                                isStopped = writeCommand(MiriVanDeviceCommands.UsbStopStreamer, (short)0x0000);
+                                isStopped = writeCommand(MiriVanDeviceCommands.UsbStopStreamer, 0x0000);
                             }
                             System.Threading.Thread.Sleep(1000);
                         }
@@ -480,12 +480,11 @@ namespace SmartHostApp
                     break;
 
                 case SimulationMode.SimSINEWave:
-                    Byte[] mx;
+                    Byte[] sample;
                     int sampleSize, tempSampleSize;// this is bytes per sample times car
                     int K, L;
                     double W;
-                    Random rnd = new System.Random();
-                    mx = new Byte[2];
+                    sample = new Byte[2];
                     sampleSize = 0;
                     tempSampleSize = 0;
                     L = 0;
@@ -515,25 +514,25 @@ namespace SmartHostApp
                             sampleSize = 0;
                             if (_whichADCsEnabled[0] != 0)//start 
                             {
-                                mx = BitConverter.GetBytes((Int16)(26214 * Math.Sin((double)L * W)));  // arbitrary amplitude
-                                Array.Copy(mx, 0, ramByteData, L * tempSampleSize, 2);
+                                sample = BitConverter.GetBytes((Int16)(26214 * Math.Sin((double)L * W)));  // arbitrary amplitude
+                                Array.Copy(sample, 0, ramByteData, L * tempSampleSize, 2);
                                 sampleSize += 2;
                             }// end 
                             if (_whichADCsEnabled[1] != 0) //aty
                             {
-                                mx = BitConverter.GetBytes((Int16)(26214 * Math.Sin((double)L * 2 * W)));
-                                Array.Copy(mx, 0, ramByteData, L * tempSampleSize + sampleSize, 2);
+                                sample = BitConverter.GetBytes((Int16)(26214 * Math.Sin((double)L * 2 * W)));
+                                Array.Copy(sample, 0, ramByteData, L * tempSampleSize + sampleSize, 2);
                                 sampleSize += 2;
                             }// end aty
                             if (_whichADCsEnabled[2] != 0) //atz
                             {
                                 // The weighted harmonic sum can exceed 1 in magnitude, and its
                                 // product with 26214 is then narrowed into Int16.
-                                mx = BitConverter.GetBytes((Int16)(26214
+                                sample = BitConverter.GetBytes((Int16)(26214
                                     *(Math.Sin((double)L*3.0*W)+Math.Sin(9.0*(double)L*W)/3.0
                                     +Math.Sin(15.0*(double)L*W)/5.0+Math.Sin(21.0*(double)L*W)/7.0
                                     +Math.Sin(27*(double)L*W)/9.0)));
-                                Array.Copy(mx, 0, ramByteData, L * tempSampleSize + sampleSize, 2);
+                                Array.Copy(sample, 0, ramByteData, L * tempSampleSize + sampleSize, 2);
                             }// end atz
                         }   // for L  
                         // transfer data to the queue
@@ -551,7 +550,7 @@ namespace SmartHostApp
                     break; //end of -SimSINEWave
                 case SimulationMode.SimPlus1G:
 
-                    int Z, J, tempo;
+                    int Z, J;
                     int buffSize = 60000;
                     byte[] ramByteData1 = new byte[buffSize];
                     byte[] tempdata1 = new byte[2];
@@ -561,15 +560,14 @@ namespace SmartHostApp
                         // buffer, which is enqueued once per second.
                         for (Z = 0; Z < 10000; Z++)
                         {
-                            tempo = 0;
                             // This constant is the raw count these simulations use for +1 g on
                             // every axis.
                             tempdata1 = BitConverter.GetBytes((Int16)27852); //1 g
-                            Array.Copy(tempdata1, 0, ramByteData1, Z * 6 + tempo, 2);
+                            Array.Copy(tempdata1, 0, ramByteData1, Z * 6, 2);
                             tempdata1 = BitConverter.GetBytes((Int16)27852);
-                            Array.Copy(tempdata1, 0, ramByteData1, (Z * 6) + 2 + tempo, 2);
+                            Array.Copy(tempdata1, 0, ramByteData1, (Z * 6) + 2, 2);
                             tempdata1 = BitConverter.GetBytes((Int16)27852);
-                            Array.Copy(tempdata1, 0, ramByteData1, (Z * 6) + 4 + tempo, 2);
+                            Array.Copy(tempdata1, 0, ramByteData1, (Z * 6) + 4, 2);
                         }
                         for (J = 0; J < buffSize; J++)
                         {
@@ -582,7 +580,7 @@ namespace SmartHostApp
                     break;
                 case SimulationMode.SimMinus1G:
 
-                    int T, tempoo;
+                    int T;
                     int buffSize1 = 60000;
                     byte[] ramByteData2 = new byte[buffSize1];
                     byte[] tempdata2 = new byte[2];
@@ -590,15 +588,14 @@ namespace SmartHostApp
                     {
                         for (T = 0; T < 10000; T++)
                         {
-                            tempoo = 0;
                             // This constant is the raw count these simulations use for -1 g on
                             // every axis.
                             tempdata2 = BitConverter.GetBytes((Int16)(-27852)); //-1 g
-                            Array.Copy(tempdata2, 0, ramByteData2, T * 6 + tempoo, 2);
+                            Array.Copy(tempdata2, 0, ramByteData2, T * 6, 2);
                             tempdata2 = BitConverter.GetBytes((Int16)(-27852));
-                            Array.Copy(tempdata2, 0, ramByteData2, (T * 6) + 2 + tempoo, 2);
+                            Array.Copy(tempdata2, 0, ramByteData2, (T * 6) + 2, 2);
                             tempdata2 = BitConverter.GetBytes((Int16)(-27852));
-                            Array.Copy(tempdata2, 0, ramByteData2, (T * 6) + 4 + tempoo, 2);
+                            Array.Copy(tempdata2, 0, ramByteData2, (T * 6) + 4, 2);
                         }
                         for (K = 0; K < buffSize1; K++)
                         {
@@ -649,10 +646,7 @@ namespace SmartHostApp
         //////////////////////////////////////////////////////
         private Boolean lessthan7f(byte b)
         {
-            Boolean bb = false;
-            if (b < 0x80)
-                bb = true;
-            return bb;
+            return b < 0x80;
         }
         /// <summary>
         /// This function is used in host communication (for reading a section of the data pipe ((for configuration, and the like))
@@ -766,10 +760,8 @@ namespace SmartHostApp
         //////////////////////////////////////////////////////
         public Boolean CreatBinFile(short sampleRate)
         {
-            byte[] nlArray = new byte[2];
-            byte[] binTimeServer = new byte[16];
             // uSampleRate is static and sets the length of one second of simulated sine data.
-            uSampleRate = (int)sampleRate;
+            uSampleRate = sampleRate;
 
             System.Diagnostics.Debug.WriteLine("Open");
             // Replacing the queue drops any bytes still waiting from an earlier run.
@@ -795,16 +787,16 @@ namespace SmartHostApp
             // In simulation every command reports success without touching USB.
             if (_Simulate != SimulationMode.SimOFF)
                 return true;
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
             // Only the low byte of the command enum reaches bRequest. setupValue is sent as
             // wValue, and the second short as wIndex.
             short bReq = (byte)bRequest;	                  // this defines what is expected from device (the command)
             short wValue_LSB = (setupValue);// 0 if nothing
             short wValue_MSB = 0;
             short wLength = 0;  //any parameteres received or to be sent back define this
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_LSB, wValue_MSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_LSB, wValue_MSB, wLength);
 
             int bytesTransfer = 0;
             byte[] xferBuffer = new byte[bytesTransfer];
@@ -845,13 +837,13 @@ namespace SmartHostApp
 			bool results = false;
 			if (_Simulate != SimulationMode.SimOFF)
 				return true;
-            UsbCtrlFlags temp;
-			temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
+            UsbCtrlFlags requestType;
+			requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
 			short bReq = (short)usbCommand;
 			short wValue_LSB = 0; //port is always zero apparently
 			short wValue_MSB = 0;
 			short wLength = (short)acqParmarray.Length;
-			UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength); 
+			UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength); 
 
 			int transferLength = wLength; 
 			byte[] xferBuffer = new byte[transferLength];
@@ -886,7 +878,7 @@ namespace SmartHostApp
         public Boolean getVersion(ref byte[] dataBuff)
         {
             Boolean results = false;
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
             int x = 0;
             if (_Simulate != SimulationMode.SimOFF)
             {
@@ -905,12 +897,12 @@ namespace SmartHostApp
             }
             // The reply is read into dataBuff, and its length sets wLength. The number of bytes
             // actually returned is not passed back.
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
             short bReq = (short)MiriVanDeviceCommands.UsbGetVersion;	// 0x74
             short wValue_LSB = 0;
             short wValue_MSB = 0;
             short wLength = (short)dataBuff.Length;
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
 
             int transferLength = wLength;
 
@@ -939,7 +931,7 @@ namespace SmartHostApp
         public Boolean getSdStatus(ref MiriVanStatus sdStatus)
         {
             Boolean results = false;
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
             if (_Simulate != SimulationMode.SimOFF)
             {
@@ -952,7 +944,7 @@ namespace SmartHostApp
                 sdStatus.samplingHz = 10000;
                 return true;
             }
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
             short bReq = (short)MiriVanDeviceCommands.USB_GET_STATUS;	// 0x73
             short wValue_LSB = 0;
             short wValue_MSB = 0;
@@ -960,7 +952,7 @@ namespace SmartHostApp
             // mask, byte 3 supervisor state, bytes 4-7 KB free (LE), bytes 8-9 external battery mV
             // (LE), byte 10 pipe count, and pipe states from byte 11 on.
             short wLength = 0x30;
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
 
             int transferLength = wLength;
             byte[] dataBuff = new byte[transferLength];
@@ -1045,21 +1037,21 @@ namespace SmartHostApp
         public Boolean getSdStatus(ref MiriVanReflashStatus sdStatus)
         {
             Boolean results = false;
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
             if (_Simulate != SimulationMode.SimOFF)
             {
                 sdStatus.reflashState = ReflashStateEnum.DONE_REFLASHING;
                 sdStatus.nBytesRxdTotal = 12345;
                 return true;
             }
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
             short bReq = (short)MiriVanDeviceCommands.GetSdReflashStatus;	// 0x93
             short wValue_LSB = 0;
             short wValue_MSB = 0;
             // Asks for 200 bytes: byte 0 is the state, bytes 1-4 are the total received (LE), and
             // from byte 5 comes a zero-terminated message of up to 150 characters.
             short wLength = 200;// this is the amount of data we try to read back from the HB
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
 
             int transferLength = wLength;
             byte[] dataBuff = new byte[transferLength];
@@ -1119,15 +1111,15 @@ namespace SmartHostApp
             Boolean results = false;
             if (_Simulate != SimulationMode.SimOFF)
                 return true;
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
 
             short bReq = (short)MiriVanDeviceCommands.NextChunkUserApp;
             short wValue_LSB = 0; //port is always zero apparently
             short wValue_MSB = 0;
             short wLength = (short)chunkSize;
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
             int transferLength = wLength;
             int bytesTransferred = 0;
 
@@ -1174,16 +1166,16 @@ namespace SmartHostApp
                 deviceTime.sec = (byte)now.Second;
                 return true;
             }
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
             short bReq = (short)MiriVanDeviceCommands.USB_GET_RTC;	// 0x79
             short wValue_LSB = 0;
             short wValue_MSB = 0;
             // Reads 8 bytes: year (LE), month, day of month, weekday, hour, minute and second. A
             // short read returns false and leaves deviceTime untouched.
             short wLength = 8;
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
 
             int transferLength = wLength;
             byte[] dataBuff = new byte[transferLength];
@@ -1243,14 +1235,14 @@ namespace SmartHostApp
             Boolean results = false;
             if (_Simulate != SimulationMode.SimOFF)
                 return true;
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
             short bReq = (short)MiriVanDeviceCommands.USB_SET_RTC;	// 0x80
             short wValue_LSB = 0;	  // this is a buffer pipe index.  always 0 AFAIK
             short wValue_MSB = 0;
             short wLength = 8;
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
 
             int transferLength = wLength;
             byte[] dataBuff = new byte[transferLength];
@@ -1301,16 +1293,16 @@ namespace SmartHostApp
                 logString = "Phony "+ logRequest.ToString() + " Data.";
                 return true;
             }
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
             short bReq = (short)(logRequest);
             short wValue_LSB = 0;
             short wValue_MSB = 0;
             // Reads up to 0xFA0 (4000) bytes. The log text ends at the first zero byte or at the
             // end of the buffer.
             short wLength = 0xFA0;
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength);
 
             int transferLength = wLength;
             byte[] xferBuffer = new byte[transferLength];
@@ -1351,8 +1343,8 @@ namespace SmartHostApp
             // Simulation has no flash to read, so dBuff is left as it was.
             if (_Simulate != SimulationMode.SimOFF)
                 return false;
-            UsbCtrlFlags temp;
-            temp = UsbCtrlFlags.RequestType_Vendor | 
+            UsbCtrlFlags requestType;
+            requestType = UsbCtrlFlags.RequestType_Vendor | 
                     UsbCtrlFlags.Direction_In | UsbCtrlFlags.Recipient_Endpoint;
             short wValue_MSB = 0;
             // Flash is moved in 512-byte blocks. setupValue goes out as wValue, which selects the
@@ -1360,7 +1352,7 @@ namespace SmartHostApp
             short wValue_LSB = 512;
             short bReq = (short)bRequest;	            
             short wLength = (short)wValue_LSB;    
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, setupValue, wValue_MSB, wLength);
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, setupValue, wValue_MSB, wLength);
             int transferLength = wLength;
             byte[] xferBuffer = new byte[transferLength];
 
@@ -1372,9 +1364,7 @@ namespace SmartHostApp
                 if (mUsbDevice.ControlTransfer(ref usbSetupPacket, xferBuffer, transferLength,
                               out bytesTransfer) == true) // transfer rx'd
                 {
-                    byte[] tempdata = new byte[3];
-                    Array.Copy(xferBuffer, tempdata, 3);
-                    tempdata = new byte[wValue_LSB];
+                    byte[] tempdata = new byte[wValue_LSB];
                     // The first 3 bytes of the reply are skipped; the remaining 509 bytes are
                     // placed at the start of a new 512-byte dBuff, and its last 3 bytes are zero.
                     Array.Copy(xferBuffer, 3, tempdata, 0, wValue_LSB - 3);
@@ -1408,9 +1398,9 @@ namespace SmartHostApp
             Boolean results = false;
             if (_Simulate != SimulationMode.SimOFF)
                 return true;
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
-            temp = UsbCtrlFlags.RequestType_Vendor | 
+            requestType = UsbCtrlFlags.RequestType_Vendor | 
                             UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
             
             short bReq = (usbReqParam);			  
@@ -1418,7 +1408,7 @@ namespace SmartHostApp
             short wValue_MSB = 0;
             // Every write sends a full 512-byte block; setupValue is the wValue.
             short wLength = (short)512;
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, setupValue, wValue_LSB, wLength); 
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, setupValue, wValue_LSB, wLength); 
             int transferLength = wLength; 
             byte[] xferBuffer = new byte[wLength];
 
@@ -1527,9 +1517,9 @@ namespace SmartHostApp
             {
                 return true;
             }
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
 
-            temp = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
+            requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
             short bReq = (Byte)MiriVanDeviceCommands.USB_START_DATA_SNIFFER;
             short wValue_LSB = 0; //port is always zero apparently
             short wValue_MSB = 0;
@@ -1539,7 +1529,7 @@ namespace SmartHostApp
             FileNameToSniff = Filename;
 
 
-            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, wValue_MSB, wValue_LSB, wLength); 
+            UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, wValue_MSB, wValue_LSB, wLength); 
 
             int transferLength = wLength; 
             byte[] xferBuffer = new byte[transferLength];
@@ -1655,18 +1645,18 @@ namespace SmartHostApp
         {
             string results = "getList failed";
 
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
             short _wValue_LSB = 0;
             short _wValue_MSB = 0;
             short _wLength = 0x0F00;
 
             if (mUsbDevice != null)
             {
-                // 0xC0 is a vendor request read device-to-host and addressed to the device. 0x91
-                // is the request that fetches the next listing chunk after initListDir.
-                temp = (UsbCtrlFlags)0xC0;
-                short bReq = (short)0x91;
-                UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, _wValue_MSB, _wValue_LSB, _wLength);
+                // 0xC0 is a vendor request read device-to-host and addressed to the device.
+                // UsbGetSdDir fetches the next listing chunk after initListDir.
+                requestType = (UsbCtrlFlags)0xC0;
+                short bReq = (short)MiriVanDeviceCommands.UsbGetSdDir;
+                UsbSetupPacket usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, _wValue_MSB, _wValue_LSB, _wLength);
                 int transferLength = 0x0F00;
                 int bytesTransferred = 0;
 
@@ -1674,18 +1664,18 @@ namespace SmartHostApp
                 mUsbDevice.ControlTransfer(ref usbSetupPacket, xferBuffer, transferLength, out bytesTransferred);
                 if (bytesTransferred > 0)
                 {
-                    string tempStringBuilder = "";
+                    string chunkText = "";
                     for (int i = 0; i < bytesTransferred; i++)
                     {
-                        tempStringBuilder += (char)xferBuffer[i];
+                        chunkText += (char)xferBuffer[i];
                     }
 
                     // A chunk ending in "..." means the device has more to send. The dots are
                     // trimmed so they do not become part of the last file name.
-                    if (tempStringBuilder.EndsWith("..."))
+                    if (chunkText.EndsWith("..."))
                     {
                         results = "continue"; // there is more.
-                        tempStringBuilder = tempStringBuilder.TrimEnd('.');
+                        chunkText = chunkText.TrimEnd('.');
                     }
 
                     else
@@ -1695,24 +1685,24 @@ namespace SmartHostApp
 
                     if (listAll != null)
                     {
-                        char[] sperator = { '\n' };
-                        string[] tempArray = tempStringBuilder.Split(sperator, StringSplitOptions.RemoveEmptyEntries);
-                        int foo;
-                        sperator[0] = ' ';//we are looking for spaces this time -- and we expect only one per line.
-                        foo = tempArray.Length;
+                        char[] separator = { '\n' };
+                        string[] tempArray = chunkText.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                        int lineCount;
+                        separator[0] = ' ';//we are looking for spaces this time -- and we expect only one per line.
+                        lineCount = tempArray.Length;
                         // A final line containing "Files," is a summary rather than an entry and
                         // is skipped. Each remaining line yields its last space-separated token
                         // with any '\r' removed; for example "  1234 DATA.BIN\r" gives "DATA.BIN".
                         // A chunk made only of separators leaves tempArray empty and adds nothing.
-                        if (foo > 0 && tempArray[foo - 1].Contains("Files,"))
-                            foo--;
-                        for (int i = 0; i < foo; i++)
+                        if (lineCount > 0 && tempArray[lineCount - 1].Contains("Files,"))
+                            lineCount--;
+                        for (int i = 0; i < lineCount; i++)
                         {
-                            string[] tempArray2 = tempArray[i].Split(sperator, StringSplitOptions.RemoveEmptyEntries);//findfilenames
-                            int barfoo = tempArray2.Length - 1;
+                            string[] tempArray2 = tempArray[i].Split(separator, StringSplitOptions.RemoveEmptyEntries);//findfilenames
+                            int lastField = tempArray2.Length - 1;
                             // This writes the shared fileName field, so after a listing the field
                             // holds the last name listed.
-                            fileName = tempArray2[barfoo].TrimEnd('\r');
+                            fileName = tempArray2[lastField].TrimEnd('\r');
 
                             listAll.Add(fileName);
                         }// for each filename...
@@ -1720,8 +1710,8 @@ namespace SmartHostApp
                     }//not null
                     else
                     {
-                        Console.Write(tempStringBuilder);
-                        myDirList = myDirList + tempStringBuilder;
+                        Console.Write(chunkText);
+                        myDirList = myDirList + chunkText;
                     }
                 }
             }// not nulll
@@ -1760,7 +1750,7 @@ namespace SmartHostApp
         {
             bool results = false;
 
-            UsbCtrlFlags temp;
+            UsbCtrlFlags requestType;
             short _wValue_LSB = 0;
             short _wValue_MSB = 0;
             short _wLength = (short)myPath.Length;
@@ -1778,10 +1768,9 @@ namespace SmartHostApp
             UsbSetupPacket usbSetupPacket;
             if (mUsbDevice != null)
             {
-                // 0x42 is a vendor request sent host-to-device and addressed to an endpoint.
-                temp = (UsbCtrlFlags)0x42;// 0100 0010 == host to device
+                requestType = UsbCtrlFlags.RequestType_Vendor | UsbCtrlFlags.Direction_Out | UsbCtrlFlags.Recipient_Endpoint;
                 short bReq = (short)myRequest;
-                usbSetupPacket = new UsbSetupPacket((byte)temp, (byte)bReq, _wValue_MSB, _wValue_LSB, _wLength);
+                usbSetupPacket = new UsbSetupPacket((byte)requestType, (byte)bReq, _wValue_MSB, _wValue_LSB, _wLength);
 
                 int bytesTransferred = 0;
                 if (mUsbDevice.ControlTransfer(ref usbSetupPacket, originalBuffer, _wLength, out bytesTransferred))
@@ -1848,11 +1837,11 @@ namespace SmartHostApp
                 // Example: 8 entries before and 2 after gives "Deleted 6 of 8".
                 List<string> newSdDir = new List<string>();
                 listDir("", ref newSdDir, ref dummy);
-                string x = "";
+                string summary = "";
                 if (newSdDir.Count == 0)
-                    x = "Deleted all " + rootList.Count + " items in root dir";
+                    summary = "Deleted all " + rootList.Count + " items in root dir";
                 else
-                    x = "Deleted " + (rootList.Count - newSdDir.Count) +
+                    summary = "Deleted " + (rootList.Count - newSdDir.Count) +
                         " of " + rootList.Count + " items in root dir. See warning log for details.";
 
             }

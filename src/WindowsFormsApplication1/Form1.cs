@@ -187,7 +187,7 @@ namespace WindowsFormsApplication1
             // Completed methods.
             USBCommBackgroundWorker.RunWorkerCompleted +=
           new RunWorkerCompletedEventHandler(
-          backgroundWorker1_RunWorkerCompleted);
+          USBCommBackgroundWorker_RunWorkerCompleted);
             // Test thread .
             backgroundWorker2.DoWork +=
                 new DoWorkEventHandler(backgroundWorker2_DoWork);
@@ -274,10 +274,8 @@ namespace WindowsFormsApplication1
             #endregion
             public void UpdateVersion(string myString)
             {
-                // Reuses the serial-number delegate type; only the signature matters, and the
-                // target is UpdateVersionDisplay.
-                Form1.UpdateTextSerial myDelegate =
-                new Form1.UpdateTextSerial(UpdateVersionDisplay);
+                Form1.UpdateTextVersion myDelegate =
+                new Form1.UpdateTextVersion(UpdateVersionDisplay);
                 object[] invokeParams = new object[] { myString };
                 this.Invoke(myDelegate, invokeParams);
             }
@@ -338,10 +336,6 @@ namespace WindowsFormsApplication1
 
                 // Initialize the configArray.
                 configArray = new byte[configArrayLength];
-
-                // Configure a temporary array for handling none byte types as byte arrays.
-                byte[] temp = new byte[2];
-
 
                 // Copy the Model number.
                 Array.Copy(manuData.ModelNumber, 0, configArray, configIndex, manuData.ModelNumber.Length);
@@ -438,30 +432,30 @@ namespace WindowsFormsApplication1
 
                 // This gets what is needed plus a little extra for further expansion.
             
-                int configArrayLength, configIndex,aa;
+                int configArrayLength, configIndex,channel;
                 byte[] temp = new byte[2];
-                string myS;
+                string version;
                 if (!config.Initialized)
                     return false;
 
                 configArrayLength = 512;
                 configIndex = 0;
-                aa = 0;
+                channel = 0;
                 temp = new byte[2];
 
                 // Initialize the configArray.
                 configArray = new byte[configArrayLength];
                 configIndex= 0;
-                myS = "";
+                version = "";
                 
 
 
                 // FirmwareVersion holds ASCII such as "1.2.5"; cutting at the last '.' leaves
                 // "1.2". A version string with no '.' makes Substring throw.
-                myS = System.Text.Encoding.ASCII.GetString(config.FirmwareVersion);
-                myS = myS.Substring(0, myS.LastIndexOf("."));  // Only need the first X.X
+                version = System.Text.Encoding.ASCII.GetString(config.FirmwareVersion);
+                version = version.Substring(0, version.LastIndexOf("."));  // Only need the first X.X
 
-                switch (myS)
+                switch (version)
                 {
                     case "1.0":
 
@@ -522,38 +516,38 @@ namespace WindowsFormsApplication1
 
 
 
-                        for (aa = 0; aa < 3; aa++)
+                        for (channel = 0; channel < 3; channel++)
                         {	
                             // Name
-                            Array.Copy(config.Channel[aa].Name, 0, configArray, configIndex, config.Channel[aa].Name.Length);
-                            configIndex += config.Channel[aa].Name.Length;
+                            Array.Copy(config.Channel[channel].Name, 0, configArray, configIndex, config.Channel[channel].Name.Length);
+                            configIndex += config.Channel[channel].Name.Length;
 
                             // Model
-                            Array.Copy(config.Channel[aa].ModelNumber, 0, configArray, configIndex, config.Channel[aa].ModelNumber.Length);
-                            configIndex += config.Channel[aa].ModelNumber.Length;
+                            Array.Copy(config.Channel[channel].ModelNumber, 0, configArray, configIndex, config.Channel[channel].ModelNumber.Length);
+                            configIndex += config.Channel[channel].ModelNumber.Length;
 
 
                             // Serial
-                            Array.Copy(config.Channel[aa].SerialNumber, 0, configArray, configIndex, config.Channel[aa].SerialNumber.Length);
-                            configIndex += config.Channel[aa].SerialNumber.Length;
+                            Array.Copy(config.Channel[channel].SerialNumber, 0, configArray, configIndex, config.Channel[channel].SerialNumber.Length);
+                            configIndex += config.Channel[channel].SerialNumber.Length;
 
 
 
                             //Offset
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Offset);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Offset);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
 
                             //ScaleFactor
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].ScaleFactor);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].ScaleFactor);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
 
 
                             //Min
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Min);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Min);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
@@ -561,7 +555,7 @@ namespace WindowsFormsApplication1
 
 
                             //Max
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Max);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Max);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
@@ -662,38 +656,38 @@ namespace WindowsFormsApplication1
 
                         // Sensor Info below.
 
-                        for (aa = 0; aa < 3; aa++)
+                        for (channel = 0; channel < 3; channel++)
                         {	
                             // Name
-                            Array.Copy(config.Channel[aa].Name, 0, configArray, configIndex, config.Channel[aa].Name.Length);
-                            configIndex += config.Channel[aa].Name.Length;
+                            Array.Copy(config.Channel[channel].Name, 0, configArray, configIndex, config.Channel[channel].Name.Length);
+                            configIndex += config.Channel[channel].Name.Length;
 
                             // Model
-                            Array.Copy(config.Channel[aa].ModelNumber, 0, configArray, configIndex, config.Channel[aa].ModelNumber.Length);
-                            configIndex += config.Channel[aa].ModelNumber.Length;
+                            Array.Copy(config.Channel[channel].ModelNumber, 0, configArray, configIndex, config.Channel[channel].ModelNumber.Length);
+                            configIndex += config.Channel[channel].ModelNumber.Length;
 
 
                             // Serial
-                            Array.Copy(config.Channel[aa].SerialNumber, 0, configArray, configIndex, config.Channel[aa].SerialNumber.Length);
-                            configIndex += config.Channel[aa].SerialNumber.Length;
+                            Array.Copy(config.Channel[channel].SerialNumber, 0, configArray, configIndex, config.Channel[channel].SerialNumber.Length);
+                            configIndex += config.Channel[channel].SerialNumber.Length;
 
 
 
                             //Offset
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Offset);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Offset);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
 
                             //ScaleFactor
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].ScaleFactor);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].ScaleFactor);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
 
 
                             //Min
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Min);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Min);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
@@ -701,7 +695,7 @@ namespace WindowsFormsApplication1
 
 
                             //Max
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Max);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Max);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
@@ -797,38 +791,38 @@ namespace WindowsFormsApplication1
 
                         // Sensor Info below.
 
-                        for (aa = 0; aa < 3; aa++)
+                        for (channel = 0; channel < 3; channel++)
                         {	
                             // Name
-                            Array.Copy(config.Channel[aa].Name, 0, configArray, configIndex, config.Channel[aa].Name.Length);
-                            configIndex += config.Channel[aa].Name.Length;
+                            Array.Copy(config.Channel[channel].Name, 0, configArray, configIndex, config.Channel[channel].Name.Length);
+                            configIndex += config.Channel[channel].Name.Length;
 
                             // Model
-                            Array.Copy(config.Channel[aa].ModelNumber, 0, configArray, configIndex, config.Channel[aa].ModelNumber.Length);
-                            configIndex += config.Channel[aa].ModelNumber.Length;
+                            Array.Copy(config.Channel[channel].ModelNumber, 0, configArray, configIndex, config.Channel[channel].ModelNumber.Length);
+                            configIndex += config.Channel[channel].ModelNumber.Length;
 
 
                             // Serial
-                            Array.Copy(config.Channel[aa].SerialNumber, 0, configArray, configIndex, config.Channel[aa].SerialNumber.Length);
-                            configIndex += config.Channel[aa].SerialNumber.Length;
+                            Array.Copy(config.Channel[channel].SerialNumber, 0, configArray, configIndex, config.Channel[channel].SerialNumber.Length);
+                            configIndex += config.Channel[channel].SerialNumber.Length;
 
 
 
                             //Offset
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Offset);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Offset);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
 
                             //ScaleFactor
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].ScaleFactor);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].ScaleFactor);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
 
 
                             //Min
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Min);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Min);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
@@ -836,7 +830,7 @@ namespace WindowsFormsApplication1
 
 
                             //Max
-                            temp = BitConverter.GetBytes((double)config.Channel[aa].Max);
+                            temp = BitConverter.GetBytes((double)config.Channel[channel].Max);
                             Array.Reverse(temp);
                             Array.Copy(temp, 0, configArray, configIndex, 8);
                             configIndex += 8;
@@ -1383,14 +1377,14 @@ namespace WindowsFormsApplication1
 
 
 
-                        UsbComm.ReadType rt;
-                        rt= UsbComm.ReadType.Sniffer;
+                        UsbComm.ReadType readType;
+                        readType = UsbComm.ReadType.Sniffer;
                         USBCommBackgroundWorker.WorkerSupportsCancellation = true;
                         USBCommBackgroundWorker.WorkerReportsProgress = true;
                         // The endpoint reader is started before the start command is sent, so the
                         // first data from the device has a reader waiting; the 100 ms sleep gives
                         // the worker time to start.
-                        RunAsync(rt);
+                        RunAsync(readType);
 
                         Thread.Sleep(100);
                         // Start data.
@@ -1466,10 +1460,10 @@ namespace WindowsFormsApplication1
                         }
 
 
-                        rt = UsbComm.ReadType.Sniffer;
+                        readType = UsbComm.ReadType.Sniffer;
                         USBCommBackgroundWorker.WorkerSupportsCancellation = true;
                         USBCommBackgroundWorker.WorkerReportsProgress = true;
-                        RunAsync(rt);
+                        RunAsync(readType);
 
                         Thread.Sleep(100);
                         // Start data.
@@ -1553,10 +1547,10 @@ namespace WindowsFormsApplication1
 
 
 
-                        rt = UsbComm.ReadType.Sniffer;
+                        readType = UsbComm.ReadType.Sniffer;
                         USBCommBackgroundWorker.WorkerSupportsCancellation = true;
                         USBCommBackgroundWorker.WorkerReportsProgress = true;
-                        RunAsync(rt);
+                        RunAsync(readType);
 
                         Thread.Sleep(100);
                         // Start data.
@@ -1628,10 +1622,10 @@ namespace WindowsFormsApplication1
 
 
 
-                        rt = UsbComm.ReadType.Sniffer;
+                        readType = UsbComm.ReadType.Sniffer;
                         USBCommBackgroundWorker.WorkerSupportsCancellation = true;
                         USBCommBackgroundWorker.WorkerReportsProgress = true;
-                        RunAsync(rt);
+                        RunAsync(readType);
 
                         Thread.Sleep(100);
                         // Start data.
@@ -1732,13 +1726,13 @@ namespace WindowsFormsApplication1
                         else
                         {
                         
-                        // Begin reading endpoints here.  (rt,start at line 700ish usbComm.cs)
-                        rt= rt = UsbComm.ReadType.Streamer;
+                        // Begin reading endpoints here.  (readType, see UsbComm.eventReadEndpoint)
+                        readType = UsbComm.ReadType.Streamer;
                         USBCommBackgroundWorker.WorkerSupportsCancellation = true;
                         USBCommBackgroundWorker.WorkerReportsProgress = true;
                         // Streamer read mode; GardetraStart below uses Sniffer mode with the
                         // USB_START_PIPE command.
-                        RunAsync(rt);
+                        RunAsync(readType);
 
                         Thread.Sleep(100);
                         // Start the device.
@@ -1830,11 +1824,11 @@ namespace WindowsFormsApplication1
                         else
                         {
                         
-                            // Begin reading endpoints here.  (rt,start at line 700ish usbComm.cs)
-                            rt   = rt = UsbComm.ReadType.Sniffer;
+                            // Begin reading endpoints here.  (readType, see UsbComm.eventReadEndpoint)
+                            readType = UsbComm.ReadType.Sniffer;
                             USBCommBackgroundWorker.WorkerSupportsCancellation = true;
                             USBCommBackgroundWorker.WorkerReportsProgress = true;
-                            RunAsync(rt);
+                            RunAsync(readType);
 
                             Thread.Sleep(100);
                             // Start the device.
@@ -2004,7 +1998,7 @@ namespace WindowsFormsApplication1
                                 // The main configuration image goes to flash block 130 with block
                                 // index 0; the pause gives the device time to finish writing
                                 // before the next command.
-                                usbComm.writeFlash(130, 0, flashConfig); //blockCount was 129
+                                usbComm.writeFlash((short)MiriVanDeviceCommands.USB_WRITE_FLASH, 0, flashConfig); //blockCount was 129
                                 Thread.Sleep(500);
 
                                 tempStr = "";
@@ -2033,7 +2027,7 @@ namespace WindowsFormsApplication1
                                             // [998..1493], block 3 the rest. With 40 records (646
                                             // bytes), block 0 gets 31 records and block 1 gets 9.
                                             Array.Copy(flashConfig2, 6, flashBlock, 0, ((flashConfig2.Length < 502) ? (flashConfig2.Length - 6) : (496)));
-                                            usbComm.writeFlash(136, 0, flashBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 0, flashBlock);
 
 
                                             // Longer pause after block 0 before the next flash
@@ -2045,7 +2039,7 @@ namespace WindowsFormsApplication1
                                                 //Build the second block, then write to flash
                                                 for (int i = 3; i < flashBlock.Length; i++) flashBlock[i] = 0xff;
                                                 Array.Copy(flashConfig2, 502, flashBlock, 0, ((flashConfig2.Length < 998) ? (flashConfig2.Length - 502) : (496)));
-                                                usbComm.writeFlash(136, 1, flashBlock);
+                                                usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 1, flashBlock);
 
                                                 Thread.Sleep(500);
 
@@ -2054,7 +2048,7 @@ namespace WindowsFormsApplication1
                                                     //Build the third block, then write to flash
                                                     for (int i = 3; i < flashBlock.Length; i++) flashBlock[i] = 0xff;
                                                     Array.Copy(flashConfig2, 998, flashBlock, 0, ((flashConfig2.Length < 1494) ? (flashConfig2.Length - 998) : (496)));
-                                                    usbComm.writeFlash(136, 2, flashBlock);
+                                                    usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, flashBlock);
 
                                                     Thread.Sleep(500);
 
@@ -2063,7 +2057,7 @@ namespace WindowsFormsApplication1
                                                         //Build the fourth block, then write to flash
                                                         for (int i = 3; i < flashBlock.Length; i++) flashBlock[i] = 0xff;
                                                         Array.Copy(flashConfig2, 1494, flashBlock, 0, flashConfig2.Length - 1494);
-                                                        usbComm.writeFlash(136, 3, flashBlock);
+                                                        usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, flashBlock);
 
                                                         Thread.Sleep(500);
                                                     }
@@ -2072,36 +2066,36 @@ namespace WindowsFormsApplication1
                                                         // Blocks with no records still get written, with an
                                                         // empty array, so a shorter schedule clears blocks a
                                                         // longer one may have filled.
-                                                        usbComm.writeFlash(136, 3, emptyBlock);
+                                                        usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    usbComm.writeFlash(136, 2, emptyBlock);
+                                                    usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, emptyBlock);
                                                     Thread.Sleep(500);
-                                                    usbComm.writeFlash(136, 3, emptyBlock);
+                                                    usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                                 }
 
 
                                             }
                                             else
                                             {
-                                                usbComm.writeFlash(136, 1, emptyBlock);
+                                                usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 1, emptyBlock);
                                                 Thread.Sleep(500);
-                                                usbComm.writeFlash(136, 2, emptyBlock);
+                                                usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, emptyBlock);
                                                 Thread.Sleep(500);
-                                                usbComm.writeFlash(136, 3, emptyBlock);
+                                                usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                             }
                                         }
                                         else
                                         {
-                                            usbComm.writeFlash(136, 0, emptyBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 0, emptyBlock);
                                             Thread.Sleep(500);
-                                            usbComm.writeFlash(136, 1, emptyBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 1, emptyBlock);
                                             Thread.Sleep(500);
-                                            usbComm.writeFlash(136, 2, emptyBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, emptyBlock);
                                             Thread.Sleep(500);
-                                            usbComm.writeFlash(136, 3, emptyBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                         }
                                     }
                                 }
@@ -2151,7 +2145,7 @@ namespace WindowsFormsApplication1
                             updatePending = false;
                             getConfigInfoArray(TcpServer.fileHeader2, ref flashConfig, ref flashConfig2);
 
-                            usbComm.writeFlash(130, 0, flashConfig); //blockCount was 129
+                            usbComm.writeFlash((short)MiriVanDeviceCommands.USB_WRITE_FLASH, 0, flashConfig); //blockCount was 129
                             Thread.Sleep(500);
 
 
@@ -2170,7 +2164,7 @@ namespace WindowsFormsApplication1
 
                                         Array.Copy(flashConfig2, 2, flashBlock, 501, 4);
                                         Array.Copy(flashConfig2, 6, flashBlock, 0, ((flashConfig2.Length < 502) ? (flashConfig2.Length - 6) : (496)));
-                                        usbComm.writeFlash(136, 0, flashBlock);
+                                        usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 0, flashBlock);
 
                                         Thread.Sleep(1500);
 
@@ -2179,7 +2173,7 @@ namespace WindowsFormsApplication1
                                             //Build the second block, then write to flash
                                             for (int i = 3; i < flashBlock.Length; i++) flashBlock[i] = 0xff;
                                             Array.Copy(flashConfig2, 502, flashBlock, 0, ((flashConfig2.Length < 998) ? (flashConfig2.Length - 502) : (496)));
-                                            usbComm.writeFlash(136, 1, flashBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 1, flashBlock);
 
                                             Thread.Sleep(500);
 
@@ -2188,7 +2182,7 @@ namespace WindowsFormsApplication1
                                                 //Build the third block, then write to flash
                                                 for (int i = 3; i < flashBlock.Length; i++) flashBlock[i] = 0xff;
                                                 Array.Copy(flashConfig2, 998, flashBlock, 0, ((flashConfig2.Length < 1494) ? (flashConfig2.Length - 998) : (496)));
-                                                usbComm.writeFlash(136, 2, flashBlock);
+                                                usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, flashBlock);
 
                                                 Thread.Sleep(500);
 
@@ -2197,42 +2191,42 @@ namespace WindowsFormsApplication1
                                                     //Build the fourth block, then write to flash
                                                     for (int i = 3; i < flashBlock.Length; i++) flashBlock[i] = 0xff;
                                                     Array.Copy(flashConfig2, 1494, flashBlock, 0, flashConfig2.Length - 1494);
-                                                    usbComm.writeFlash(136, 3, flashBlock);
+                                                    usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, flashBlock);
 
                                                     Thread.Sleep(500);
                                                 }
                                                 else
                                                 {
-                                                    usbComm.writeFlash(136, 3, emptyBlock);
+                                                    usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                                 }
                                             }
                                             else
                                             {
-                                                usbComm.writeFlash(136, 2, emptyBlock);
+                                                usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, emptyBlock);
                                                 Thread.Sleep(500);
-                                                usbComm.writeFlash(136, 3, emptyBlock);
+                                                usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                             }
 
 
                                         }
                                         else
                                         {
-                                            usbComm.writeFlash(136, 1, emptyBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 1, emptyBlock);
                                             Thread.Sleep(500);
-                                            usbComm.writeFlash(136, 2, emptyBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, emptyBlock);
                                             Thread.Sleep(500);
-                                            usbComm.writeFlash(136, 3, emptyBlock);
+                                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                         }
                                     }
                                     else
                                     {
-                                        usbComm.writeFlash(136, 0, emptyBlock);
+                                        usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 0, emptyBlock);
                                         Thread.Sleep(500);
-                                        usbComm.writeFlash(136, 1, emptyBlock);
+                                        usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 1, emptyBlock);
                                         Thread.Sleep(500);
-                                        usbComm.writeFlash(136, 2, emptyBlock);
+                                        usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 2, emptyBlock);
                                         Thread.Sleep(500);
-                                        usbComm.writeFlash(136, 3, emptyBlock);
+                                        usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteAutopilot, 3, emptyBlock);
                                     }
                                 }
                             }
@@ -2270,7 +2264,7 @@ namespace WindowsFormsApplication1
                         separator = new char[1];
                         separator[0] = ' ';
                         string[] myList;
-                        int bb;
+                        int fileIndex;
 
                         // File names arrive space-separated in FileList; runs of spaces give no
                         // empty names.
@@ -2278,9 +2272,9 @@ namespace WindowsFormsApplication1
                             StringSplitOptions.RemoveEmptyEntries);
 
 
-                        for (bb = 0; bb < myList.Length; bb++)
+                        for (fileIndex = 0; fileIndex < myList.Length; fileIndex++)
                         {
-                            usbComm.rmSdFile(myList[bb]);
+                            usbComm.rmSdFile(myList[fileIndex]);
                         }
                             
 
@@ -2493,7 +2487,7 @@ namespace WindowsFormsApplication1
                 int pos    =  0;
                 int p_RecNum_stripped = 0;
                 int p_length          = 0;
-                int temp_int          = 0;
+                int recordCount       = 0;
 
                 byte[] temp = new byte[2];
 
@@ -2503,7 +2497,7 @@ namespace WindowsFormsApplication1
 
 
                 string tempStr;
-                if (usbComm.readFlash(129, 0, ref configFlash))
+                if (usbComm.readFlash((short)MiriVanDeviceCommands.USB_READ_FLASH, 0, ref configFlash))
                 {
                     Array.Copy(configFlash, flashBuffer, configFlash.Length);
                     length    = configFlash.Length;
@@ -2524,46 +2518,46 @@ namespace WindowsFormsApplication1
                     {
                         configFlash = new byte[0];
 
-                        if (usbComm.readFlash(135, 0, ref configFlash))
+                        if (usbComm.readFlash((short)MiriVanDeviceCommands.UsbReadAutopilot, 0, ref configFlash))
                         {
 
 
                             // The timestamp is stored at byte 501 of block 0, matching where the
                             // config-send path writes it.
                             Array.Copy(configFlash, 501, flashBuffer, length - 4, 4);
-                            Array.Copy(stripAutopilotFlash(0,configFlash,ref temp_int), 0, flashBuffer, length, temp_int*16 );
+                            Array.Copy(stripAutopilotFlash(0,configFlash,ref recordCount), 0, flashBuffer, length, recordCount*16 );
 
-                            p_RecNum_stripped += temp_int;
-                            length += temp_int * 16;
+                            p_RecNum_stripped += recordCount;
+                            length += recordCount * 16;
 
-                            temp_int = 0;
-
-                            configFlash = new byte[0];
-                            usbComm.readFlash(135, 1, ref configFlash);
-
-                            Array.Copy(stripAutopilotFlash(0,configFlash,ref temp_int), 0, flashBuffer, length, temp_int*16);
-                            p_RecNum_stripped += temp_int;
-                            length += temp_int * 16;
-
-                            temp_int = 0;
+                            recordCount = 0;
 
                             configFlash = new byte[0];
-                            usbComm.readFlash(135, 2, ref configFlash);
+                            usbComm.readFlash((short)MiriVanDeviceCommands.UsbReadAutopilot, 1, ref configFlash);
 
-                            Array.Copy(stripAutopilotFlash(0,configFlash,ref temp_int), 0, flashBuffer, length, temp_int * 16);
-                            p_RecNum_stripped += temp_int;
-                            length += temp_int * 16;
+                            Array.Copy(stripAutopilotFlash(0,configFlash,ref recordCount), 0, flashBuffer, length, recordCount*16);
+                            p_RecNum_stripped += recordCount;
+                            length += recordCount * 16;
 
-                            temp_int = 0;
+                            recordCount = 0;
 
                             configFlash = new byte[0];
-                            usbComm.readFlash(135, 3, ref configFlash);
+                            usbComm.readFlash((short)MiriVanDeviceCommands.UsbReadAutopilot, 2, ref configFlash);
 
-                            Array.Copy(stripAutopilotFlash(0,configFlash,ref temp_int), 0, flashBuffer, length, temp_int * 16);
-                            p_RecNum_stripped += temp_int;
-                            length += temp_int * 16;
+                            Array.Copy(stripAutopilotFlash(0,configFlash,ref recordCount), 0, flashBuffer, length, recordCount * 16);
+                            p_RecNum_stripped += recordCount;
+                            length += recordCount * 16;
 
-                            temp_int = 0;
+                            recordCount = 0;
+
+                            configFlash = new byte[0];
+                            usbComm.readFlash((short)MiriVanDeviceCommands.UsbReadAutopilot, 3, ref configFlash);
+
+                            Array.Copy(stripAutopilotFlash(0,configFlash,ref recordCount), 0, flashBuffer, length, recordCount * 16);
+                            p_RecNum_stripped += recordCount;
+                            length += recordCount * 16;
+
+                            recordCount = 0;
 
                             // The record count is written here in little-endian order and then
                             // written again below, in big-endian, at the same offset (pos equals
@@ -2852,16 +2846,16 @@ namespace WindowsFormsApplication1
             /// </summary>
             private void USBCommBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
             {
-                UsbComm.ReadType rt = (UsbComm.ReadType)e.Argument;
+                UsbComm.ReadType readType = (UsbComm.ReadType)e.Argument;
                 // A pool thread keeps its name, and a name can be set only once.
                 if (Thread.CurrentThread.Name == null)
                     Thread.CurrentThread.Name = "backgroundWorker1_DoWork";
 
 
-                usbComm.eventReadEndpoint(rt);   // starting file reading now (thread still active)
+                usbComm.eventReadEndpoint(readType);   // starting file reading now (thread still active)
             }
 
-            private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+            private void USBCommBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
             {
             }
 
@@ -3085,16 +3079,16 @@ namespace WindowsFormsApplication1
                             setRtc(now);
 
                             // Restore the manufacturing data read before the reflash.
-                            usbComm.writeFlash(148, 0, TcpServer.Manudata);
+                            usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteManufFlash, 0, TcpServer.Manudata);
                             Thread.Sleep(1000);
                             UpdateThisNoFormat(".\r\n");
 
-                            byte[] arr1 = new byte[0];
-                            byte[] arr2 = new byte[0];
-                            getConfigInfoArray(TcpServer.fileHeader2, ref arr1, ref arr2);
+                            byte[] flashConfig = new byte[0];
+                            byte[] flashConfig2 = new byte[0];
+                            getConfigInfoArray(TcpServer.fileHeader2, ref flashConfig, ref flashConfig2);
                             // Configuration is written back from the server's copy, which the
                             // button handler loaded from the device before the reflash.
-                            usbComm.writeFlash(130, 0, arr1);
+                            usbComm.writeFlash((short)MiriVanDeviceCommands.USB_WRITE_FLASH, 0, flashConfig);
 
                             byte[] reply = new byte[5 + now.ToLongDateString().Length + now.ToLongTimeString().Length];
                             byte[] temp = new byte[2];
@@ -3415,7 +3409,7 @@ namespace WindowsFormsApplication1
                 // a simple reflash erasing the configuration.
                 if (result == DialogResult.OK && usbComm.openSmartSensor(ref deviceInfo))
                 {
-                    if (usbComm.readFlash(147, 0, ref config))
+                    if (usbComm.readFlash((short)MiriVanDeviceCommands.UsbReadManufFlash, 0, ref config))
                     {
                         TcpServer.Manudata = config;
                     }
@@ -3855,7 +3849,7 @@ namespace WindowsFormsApplication1
 
                 readbuf = new byte[0];
 
-                if (usbComm.readFlash(147, 0, ref readbuf))
+                if (usbComm.readFlash((short)MiriVanDeviceCommands.UsbReadManufFlash, 0, ref readbuf))
                 {
                     for (i = 0; i < TcpServer.manufacturingData.ModelNumber.Length; i++)
                     {
@@ -3977,11 +3971,11 @@ namespace WindowsFormsApplication1
                                 bool success;
                                 // Written through block 148 and read back through block 147 after
                                 // a 1-second pause; the display shows what the device returned.
-                                success = usbComm.writeFlash(148, 0, man);
+                                success = usbComm.writeFlash((short)MiriVanDeviceCommands.UsbWriteManufFlash, 0, man);
 
                                 string tempStr = "";
                                 Thread.Sleep(1000);
-                                if (usbComm.readFlash(147, 0, ref man))
+                                if (usbComm.readFlash((short)MiriVanDeviceCommands.UsbReadManufFlash, 0, ref man))
                                 {
                                     for (i = 0; i < TcpServer.manufacturingData.ModelNumber.Length; i++)
                                     {

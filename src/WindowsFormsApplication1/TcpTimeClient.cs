@@ -30,14 +30,12 @@ namespace WindowsFormsApplication1
         /// </summary>
         public void Send(  short iCommand)
         {
-            Byte[] strb = new Byte[2];
-            byte[] A = new byte[2];
-  
-            A = BitConverter.GetBytes(iCommand);
+            Byte[] bigEndian = new Byte[2];
+            byte[] hostOrder = BitConverter.GetBytes(iCommand);
             
-            strb[1] = A[0];
-            strb[0] = A[1];
-            ns.Write(strb, 0, 2);
+            bigEndian[1] = hostOrder[0];
+            bigEndian[0] = hostOrder[1];
+            ns.Write(bigEndian, 0, 2);
         }
 
         public void Close()
@@ -57,21 +55,20 @@ namespace WindowsFormsApplication1
             {
                 Debug.WriteLine("Client Started");
 
-                int y;
-                Byte[] RecByte1 = new Byte[constants.UsbBufferSize];
+                Byte[] received = new Byte[constants.ClientBufferSize];
                 while(client.Connected)
                 {
                     while (ns.DataAvailable)
-                        y = ns.Read(RecByte1, 0, constants.UsbBufferSize);
+                        ns.Read(received, 0, constants.ClientBufferSize);
                     // Readable with nothing to read means the server closed the connection.
                     if (client.Client.Poll(0, SelectMode.SelectRead) && !ns.DataAvailable)
                         break;
                     Thread.Yield();
                 }              
             }
-            catch (Exception eegg)
+            catch (Exception ex)
             {
-                Debug.WriteLine(eegg.ToString());
+                Debug.WriteLine(ex.ToString());
             }
 
         }

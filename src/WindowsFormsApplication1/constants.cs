@@ -5,6 +5,6 @@ namespace WindowsFormsApplication1
         /// <summary>
         /// Size of the receive buffer the TCP client reads into on each call.
         /// </summary>
-        public const int UsbBufferSize = 1536;
+        public const int ClientBufferSize = 1536;
     }
 }

@@ -56,12 +56,12 @@ namespace WindowsFormsApplication1
         public static HexRecordStatus checkHexFile(string pathName, Boolean encrypted)
         {
             string key;
-            solriZo.crypto cc = new solriZo.crypto();
+            solriZo.crypto crypt = new solriZo.crypto();
             StreamReader file;
             if (encrypted)
             {
-                key = cc.GenerateKey(pathName);
-                file = cc.DecryptFile(pathName, key);
+                key = crypt.GenerateKey(pathName);
+                file = crypt.DecryptFile(pathName, key);
             }
             else
             {
@@ -69,7 +69,7 @@ namespace WindowsFormsApplication1
             }
 
             
-            String lineData=null;;
+            String lineData=null;
             HexRecord hexline=new HexRecord();
             HexRecordStatus hexStatus=HexRecordStatus.OK;
             long extAddr = 0; 

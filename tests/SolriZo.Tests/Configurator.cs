@@ -28,7 +28,7 @@ namespace SolriZo.Tests
     }
 
     /// <summary>
-    /// A configurator on port 6340, speaking the wire format of JOBS.md, with the device stand-in
+    /// A configurator on port 6340, speaking the server's wire format, with the device stand-in
     /// plugged in on a new SD card folder (or unplugged).
     /// </summary>
     class Configurator : IDisposable

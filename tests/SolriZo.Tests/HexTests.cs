@@ -5,7 +5,7 @@ using Xunit;
 namespace SolriZo.Tests
 {
     /// <summary>
-    /// reflash.Parse_HexString and checkHexFile, the check that J21 and J25 rest on.
+    /// reflash.Parse_HexString and checkHexFile, the check that Reflash and Encrypt rest on.
     /// </summary>
     public class HexTests
     {

@@ -127,6 +127,9 @@ namespace SolriZo.Tests
                 byte[] file = Recording(c.Sd, "log00005.bin", 300000);
                 c.Send(GardetraTCPCommands.GARDETRAGetFile, Encoding.ASCII.GetBytes("log00005.bin"));
                 c.Expect(GardetraTCPReplies.GardetraHeader);
+                // The header comes at once and the rest on the device's next pass; a streamed
+                // block shows the rest has come.
+                c.Expect(GardetraTCPReplies.GardetraData);
                 c.SendFixed(GardetraTCPCommands.GardetraDataRequest, new byte[] { 0x03, 0xE8, 0, 0, 0, 0 });
                 byte[] block = c.Expect(GardetraTCPReplies.GardetraData2).Data;
                 Assert.Equal(1000, block.Length);
